@@ -142,8 +142,8 @@ namespace Agent
                     response.EnsureSuccessStatusCode();
                     var totalBytes = response.Content.Headers.ContentLength ?? -1L;
                     var contentStream = await response.Content.ReadAsStreamAsync(ct);
-                    await using (contentStream)
-                    await using (var fileStream = File.Create(tempZipPath))
+                    using (contentStream)
+                    using (var fileStream = File.Create(tempZipPath))
                     {
                         var buffer = new byte[65536];
                         int bytesRead;

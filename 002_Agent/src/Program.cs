@@ -15,6 +15,8 @@ internal class Program
     [System.Runtime.InteropServices.DllImport("kernel32.dll")]
     internal static extern bool AttachConsole(int dwProcessId);
 
+    private static void Main(string[] args) => RunConsoleApp(args);
+
     /// <summary>
     /// Sets up process-wide logging, settings and services on the calling thread, then blocks until
     /// the STA UI thread started at the end returns.

@@ -247,8 +247,8 @@ public sealed class UpdaterForm : Form
         long total = resp.Content.Headers.ContentLength ?? -1L;
         var tmpPath = Path.Combine(AppContext.BaseDirectory, "Agent_update.zip");
 
-        await using var src  = await resp.Content.ReadAsStreamAsync();
-        await using var dest = new FileStream(tmpPath, FileMode.Create, FileAccess.Write, FileShare.None, 81920, true);
+        using var src  = await resp.Content.ReadAsStreamAsync();
+        using var dest = new FileStream(tmpPath, FileMode.Create, FileAccess.Write, FileShare.None, 81920, true);
 
         var buffer   = new byte[81920];
         long received = 0;
