@@ -16,6 +16,7 @@ public sealed class AgentPanel : Form
     public static readonly Color CBtnHov = Color.FromArgb(55, 55, 85);
     static readonly Color CBg = Color.FromArgb(20, 20, 38);
     static readonly Color CPanel = Color.FromArgb(32, 32, 55);
+    static readonly Color CMuted = Color.FromArgb(90, 90, 115);
 
     // Ticks come about a second apart, so each occurrence falls inside this window on one tick.
     static readonly TimeSpan DueWindow = TimeSpan.FromSeconds(1.5);
@@ -107,18 +108,19 @@ public sealed class AgentPanel : Form
         e.Graphics.FillRectangle(brush, header);
     }
 
+    // Rows end at 314, so a vertical scroll bar (longer lists) fits beside them.
     private Control[] BuildEventRow(GameEvent ev, int top)
     {
-        var name = new Label { Text = ev.Name, ForeColor = Color.White, Font = new Font("Segoe UI", 9f), Bounds = new Rectangle(6, top + 5, 190, 20), AutoEllipsis = true };
-        ev.CountdownLabel = new Label { ForeColor = CAccent, Font = new Font("Segoe UI", 9f, FontStyle.Bold), Bounds = new Rectangle(196, top + 5, 96, 20), TextAlign = ContentAlignment.MiddleRight };
+        var name = new Label { Text = ev.Name, ForeColor = Color.White, Font = new Font("Segoe UI", 9f), Bounds = new Rectangle(6, top + 5, 176, 20), AutoEllipsis = true };
+        ev.CountdownLabel = new Label { ForeColor = CAccent, Font = new Font("Segoe UI", 9f, FontStyle.Bold), Bounds = new Rectangle(184, top + 5, 96, 20), TextAlign = ContentAlignment.MiddleRight };
         // A note rather than a speaker emoji, which fonts without emoji (Linux) cannot draw; dimmed when muted.
-        var speaker = MakeButton("♪", new Rectangle(296, top + 2, 30, 26));
+        var speaker = MakeButton("♪", new Rectangle(284, top + 2, 30, 26));
         speaker.Font = new Font("Segoe UI Symbol", 11f, FontStyle.Bold);
-        speaker.ForeColor = ev.NotificationEnabled ? CAccent : CBtnHov;
+        speaker.ForeColor = ev.NotificationEnabled ? CAccent : CMuted;
         speaker.Click += (_, _) =>
         {
             ev.NotificationEnabled = !ev.NotificationEnabled;
-            speaker.ForeColor = ev.NotificationEnabled ? CAccent : CBtnHov;
+            speaker.ForeColor = ev.NotificationEnabled ? CAccent : CMuted;
         };
         ev.SpeakerButton = speaker;
         return new Control[] { name, ev.CountdownLabel, speaker };
@@ -172,7 +174,6 @@ public sealed class AgentPanel : Form
             AgentConnectionState.Connecting => ("● Conectando...", CSub),
             _ => ("● Desconectado", Color.FromArgb(220, 80, 80)),
         };
-        _stateLabel.Invalidate();
     }
 
     private void ShowName()

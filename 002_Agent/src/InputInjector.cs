@@ -14,15 +14,13 @@ public sealed class InputInjector
 {
     private const int CharPauseMs = 15;
 
-    // Key names of the app's "k" messages (see Models.KeyboardEvent); letters and digits map to themselves.
+    // Key names of the app's "k" messages (see Models.KeyboardEvent); letters, digits and F1..F12 are mapped in SendKeyEvent.
     private static readonly Dictionary<string, ushort> NamedKeys = new(StringComparer.OrdinalIgnoreCase)
     {
         ["Space"] = 0x20, ["Return"] = 0x0D, ["Escape"] = 0x1B, ["BackSpace"] = 0x08, ["Tab"] = 0x09,
         ["Shift_L"] = 0x10, ["Shift_R"] = 0x10, ["Control_L"] = 0x11, ["Control_R"] = 0x11,
         ["Alt_L"] = 0x12, ["Alt_R"] = 0x12, ["Left"] = 0x25, ["Up"] = 0x26, ["Right"] = 0x27,
         ["Down"] = 0x28, ["Delete"] = 0x2E, ["Home"] = 0x24, ["End"] = 0x23, ["Prior"] = 0x21, ["Next"] = 0x22,
-        ["F1"] = 0x70, ["F2"] = 0x71, ["F3"] = 0x72, ["F4"] = 0x73, ["F5"] = 0x74, ["F6"] = 0x75,
-        ["F7"] = 0x76, ["F8"] = 0x77, ["F9"] = 0x78, ["F10"] = 0x79, ["F11"] = 0x7A, ["F12"] = 0x7B,
     };
 
     private readonly ILogger<InputInjector> _logger;
@@ -72,7 +70,9 @@ public sealed class InputInjector
     {
         ushort vk = key.Length == 1 && char.IsLetterOrDigit(key[0]) && key[0] < 0x80
             ? char.ToUpperInvariant(key[0])
-            : NamedKeys.TryGetValue(key, out var named) ? named : (ushort)0;
+            : NamedKeys.TryGetValue(key, out var named) ? named
+            : key.Length > 1 && key[0] == 'F' && int.TryParse(key.Substring(1), out var f) && f is >= 1 and <= 12 ? (ushort)(0x6F + f)
+            : (ushort)0;
         if (vk == 0)
         {
             _logger.LogDebug("Unknown key name '{Key}' ignored", key);

@@ -23,6 +23,8 @@ public sealed class LauncherForm : Form
     private readonly TransparentLabel _status;
     private UpdateChecker? _updateChecker;
     private bool _playing;
+    // Runs while Play waits for a sign-in: the login forms store the token without telling the launcher.
+    private readonly System.Windows.Forms.Timer _tokenWatch = new() { Interval = 1000 };
 
     public LauncherForm(ProcessManager processManager, GameUpdater gameUpdater, AgentConfiguration config,
         string configPath, ILogger<LauncherForm> logger, string version)
@@ -57,20 +59,20 @@ public sealed class LauncherForm : Form
         updateBtn.MouseLeave += (_, _) => updateBtn.ForeColor = AgentPanel.CSub;
         updateBtn.Click += async (_, _) => await CheckClientUpdateAsync();
         Controls.AddRange(new Control[] { title, versionLbl, _playBtn, _progress, _status, updateBtn });
+
+        _tokenWatch.Tick += (_, _) =>
+        {
+            if (!SecureStorage.TryGetToken(out _)) return;
+            _tokenWatch.Stop();
+            _playBtn.Enabled = !_playing;
+        };
+        FormClosed += (_, _) => _tokenWatch.Dispose();
     }
 
     protected override void OnPaintBackground(PaintEventArgs e)
     {
         using var brush = new LinearGradientBrush(ClientRectangle, Color.FromArgb(26, 26, 46), Color.FromArgb(15, 52, 96), LinearGradientMode.ForwardDiagonal);
         e.Graphics.FillRectangle(brush, ClientRectangle);
-    }
-
-    // Play can come back only with a stored token, so a sign-out keeps it off until the next login.
-    protected override void OnActivated(EventArgs e)
-    {
-        base.OnActivated(e);
-        if (!_playing && SecureStorage.TryGetToken(out _))
-            _playBtn.Enabled = true;
     }
 
     public void SetUpdateChecker(UpdateChecker updateChecker) => _updateChecker = updateChecker;
@@ -83,7 +85,11 @@ public sealed class LauncherForm : Form
         Activate();
     }
 
-    public void DisablePlay() => _playBtn.Enabled = false;
+    public void DisablePlay()
+    {
+        _playBtn.Enabled = false;
+        _tokenWatch.Start();
+    }
 
     public async Task PlayAsync()
     {
@@ -106,19 +112,13 @@ public sealed class LauncherForm : Form
                 }
             }
             _processManager.SaveGameResolution(_config.GameResolution, windowMode: 0, forceOverwrite: false);
-            Report("Iniciando el juego...", 100);
-            var pid = await _processManager.StartGameDirectAsync(msg => { Report(msg, 100); return Task.CompletedTask; });
-            Report(pid == -1 ? "No se pudo iniciar el juego." : "Juego iniciado.", pid == -1 ? 0 : 100);
-        }
-        catch (Exception ex)
-        {
-            _logger.LogError(ex, "Play failed");
-            Report($"Error: {ex.Message}", 0);
+            // ProcessManager reports each step and the outcome of the launch.
+            await _processManager.StartGameDirectAsync(msg => { Report(msg, 100); return Task.CompletedTask; });
         }
         finally
         {
             _playing = false;
-            _playBtn.Enabled = SecureStorage.TryGetToken(out _);
+            _playBtn.Enabled = !_tokenWatch.Enabled;
         }
     }
 

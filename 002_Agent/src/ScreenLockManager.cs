@@ -73,6 +73,7 @@ public static class ScreenLockManager
                 return;
             }
             passwordBox.Clear();
+            passwordBox.Focus(); // Mono leaves the focus on the button after Enter; the retry is typed here.
             errorLabel.Text = "Contraseña incorrecta.";
         };
 

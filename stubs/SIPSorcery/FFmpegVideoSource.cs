@@ -156,6 +156,10 @@ public class FFmpegVideoSource
         {
             _logger?.LogWarning(ex, "H.264 sample handling stopped");
         }
-        finally { ffmpeg.Dispose(); }
+        finally
+        {
+            lock (_lock) if (_next == ffmpeg) _next = null;  // died before its first picture
+            ffmpeg.Dispose();
+        }
     }
 }

@@ -43,7 +43,7 @@ public class RTCPeerConnection : IDisposable
     private readonly Stats[] _received = { new Stats(), new Stats() };   // video, audio
     private int _videoSeq, _audioSeq;
     private int _sdpVersion;
-    private bool _localSet, _gathered, _checking, _controlling, _closed;
+    private bool _localSet, _checking, _controlling, _closed;
     private ushort _nextChannelId;
     private string _remoteUfrag;
     private List<RemoteSection> _remoteSections;
@@ -127,9 +127,8 @@ public class RTCPeerConnection : IDisposable
         {
             // The role is fixed by the first negotiation; later offers (renegotiation) keep the link.
             if (!_localSet) _controlling = description.type == RTCSdpType.offer;
+            gather = !_localSet;
             _localSet = true;
-            gather = !_gathered;
-            _gathered = true;
         }
         if (gather) _ = Task.Run(GatherAsync);
         StartChecks();
@@ -261,7 +260,9 @@ public class RTCPeerConnection : IDisposable
 
     private async Task GatherAsync()
     {
-        foreach (var c in _localCandidates.ToArray()) onicecandidate?.Invoke(new RTCIceCandidate(c));
+        string[] host;
+        lock (_sync) host = _localCandidates.ToArray();
+        foreach (var c in host) onicecandidate?.Invoke(new RTCIceCandidate(c));
         if (_turnHost == null) return;
         try
         {
@@ -322,7 +323,7 @@ public class RTCPeerConnection : IDisposable
         });
     }
 
-    /// <summary>Tries each remote candidate (host ones first) until one answers the hello; after a
+    /// <summary>Tries the remote candidates in the order they came until one answers the hello; after a
     /// dropped link it starts over, which is how the controlling side recovers.</summary>
     private async Task DialLoopAsync()
     {
@@ -439,14 +440,14 @@ public class RTCPeerConnection : IDisposable
                         ushort id = ReadUShort(payload);
                         RTCDataChannel channel;
                         lock (_sync) channel = _channels.FirstOrDefault(c => c.id == id);
-                        channel?.Receive(payload.Skip(2).ToArray());
+                        channel?.Receive(Tail(payload, 2));
                         break;
                     }
                     case Video:
                     case Audio:
                     {
                         uint seq = ReadUInt(payload, 0), duration = ReadUInt(payload, 4);
-                        byte[] sample = payload.Skip(8).ToArray();
+                        byte[] sample = Tail(payload, 8);
                         _received[type == Video ? 0 : 1].Add(seq);
                         (type == Video ? OnVideoFrameReceived : OnAudioFrameReceived)?.Invoke(link.Remote, duration, sample);
                         break;
@@ -546,6 +547,13 @@ public class RTCPeerConnection : IDisposable
         return payload;
     }
 
+    private static byte[] Tail(byte[] b, int from)
+    {
+        var tail = new byte[b.Length - from];
+        Buffer.BlockCopy(b, from, tail, 0, tail.Length);
+        return tail;
+    }
+
     private static ushort ReadUShort(byte[] b) => (ushort)(b[0] << 8 | b[1]);
     private static uint ReadUInt(byte[] b, int o) => (uint)(b[o] << 24 | b[o + 1] << 16 | b[o + 2] << 8 | b[o + 3]);
     private static void WriteUInt(byte[] b, int o, uint v)
@@ -583,7 +591,7 @@ public class RTCPeerConnection : IDisposable
         int length = (int)ReadUInt(header, 0);
         if (length < 1 || length > 64 * 1024 * 1024) throw new IOException("bad frame length " + length);
         var body = await ReadExactAsync(stream, length);
-        return (body[0], body.Skip(1).ToArray());
+        return (body[0], Tail(body, 1));
     }
 
     private static async Task<byte[]> ReadExactAsync(Stream stream, int count)

@@ -182,26 +182,27 @@ BOOL PostMessageW(HANDLE h, DWORD msg, uintptr_t wp, intptr_t lp)
  * /proc/net/tcp; a socket's owner is the process whose /proc/PID/fd holds its inode. ---- */
 typedef struct { DWORD state, localAddr, localPort, remoteAddr, remotePort, owningPid; } MIB_TCPROW_OWNER_PID;
 
-static DWORD socket_owner(unsigned long inode)
+/* Sets each row's owningPid from one pass over /proc/PID/fd; inodes[i] is row i's socket inode. */
+static void socket_owners(MIB_TCPROW_OWNER_PID *rows, const unsigned long *inodes, DWORD count)
 {
-    char want[64], path[600], link[64];
-    snprintf(want, sizeof want, "socket:[%lu]", inode);
+    char path[600], link[64];
+    unsigned long inode;
     DIR *proc = opendir("/proc");
     struct dirent *p, *f;
-    DWORD pid = 0;
-    while (proc && !pid && (p = readdir(proc))) {
+    while (proc && (p = readdir(proc))) {
         if (p->d_name[0] < '0' || p->d_name[0] > '9') continue;
         snprintf(path, sizeof path, "/proc/%s/fd", p->d_name);
         DIR *fds = opendir(path);
-        while (fds && !pid && (f = readdir(fds))) {
+        while (fds && (f = readdir(fds))) {
             snprintf(path, sizeof path, "/proc/%s/fd/%s", p->d_name, f->d_name);
             ssize_t n = readlink(path, link, sizeof link - 1);
-            if (n > 0 && (link[n] = 0, strcmp(link, want) == 0)) pid = (DWORD)atoi(p->d_name);
+            if (n <= 0 || (link[n] = 0, sscanf(link, "socket:[%lu]", &inode) != 1)) continue;
+            for (DWORD i = 0; i < count; i++)
+                if (inodes[i] == inode) rows[i].owningPid = (DWORD)atoi(p->d_name);
         }
         if (fds) closedir(fds);
     }
     if (proc) closedir(proc);
-    return pid;
 }
 
 DWORD GetExtendedTcpTable(void *table, DWORD *size, BOOL order, DWORD af, int tableClass, DWORD reserved)
@@ -212,6 +213,7 @@ DWORD GetExtendedTcpTable(void *table, DWORD *size, BOOL order, DWORD af, int ta
     FILE *f = fopen("/proc/net/tcp", "r");
     if (!f) return 1;
     MIB_TCPROW_OWNER_PID *rows = NULL;
+    unsigned long *inodes = NULL;
     DWORD count = 0;
     char line[512];
     unsigned la, lp, ra, rp, st;
@@ -219,11 +221,13 @@ DWORD GetExtendedTcpTable(void *table, DWORD *size, BOOL order, DWORD af, int ta
     while (fgets(line, sizeof line, f))
         if (sscanf(line, " %*d: %x:%x %x:%x %x %*x:%*x %*x:%*x %*x %*d %*d %lu", &la, &lp, &ra, &rp, &st, &inode) == 6) {
             rows = realloc(rows, (count + 1) * sizeof *rows);
+            inodes = realloc(inodes, (count + 1) * sizeof *inodes);
             /* The hex addresses are the in-memory (network order) words, ports are host numbers. */
-            rows[count++] = (MIB_TCPROW_OWNER_PID){ st < 12 ? states[st] : 0, la, htons(lp), ra, htons(rp),
-                                                    inode ? socket_owner(inode) : 0 };
+            rows[count] = (MIB_TCPROW_OWNER_PID){ st < 12 ? states[st] : 0, la, htons(lp), ra, htons(rp), 0 };
+            inodes[count++] = inode;    /* 0 for sockets no process holds (TIME_WAIT) */
         }
     fclose(f);
+    socket_owners(rows, inodes, count);
     DWORD need = sizeof(DWORD) + count * sizeof *rows, result = 0;
     if (!table || *size < need) result = 122;                           /* ERROR_INSUFFICIENT_BUFFER */
     else {
@@ -232,5 +236,6 @@ DWORD GetExtendedTcpTable(void *table, DWORD *size, BOOL order, DWORD af, int ta
     }
     *size = need;
     free(rows);
+    free(inodes);
     return result;
 }

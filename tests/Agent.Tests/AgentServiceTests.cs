@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -27,6 +28,22 @@ public class AgentServiceTests : IDisposable
             LoggerFactory.Create(b => b.AddProvider(_log).SetMinimumLevel(LogLevel.Trace)));
         // Off xunit's synchronization context, so the retry loop never waits on the blocked test thread.
         Task.Run(() => _agent.StartAsync());
+    }
+
+    /// <summary>
+    /// PrivateConfig reads private-config.json beside the exe (here, beside this assembly) once, and
+    /// other test classes read it too, so it is pointed at this test's broker before any test runs.
+    /// A free port, as a portal stand-in may be running on the shipped one.
+    /// </summary>
+    [ModuleInitializer]
+    internal static void PointTheAgentAtTheTestBroker()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "private-config.json"),
+            JsonSerializer.Serialize(new { BackendUrl = $"ws://localhost:{port}" }));
     }
 
     public void Dispose()
@@ -85,7 +102,7 @@ public class AgentServiceTests : IDisposable
     }
 
     /// <summary>
-    /// The broker's end at the address private-config.json names, written by hand because Mono's
+    /// The broker's end at PrivateConfig.BackendUrl, written by hand because Mono's
     /// HttpListener has no AcceptWebSocketAsync: WebSocket upgrades are queued for the test, other
     /// requests (the agent's /ice-servers) get 404. Only short unfragmented text frames are needed.
     /// </summary>

@@ -84,13 +84,15 @@ public class InputInjectorTests
             injector.SendKeyEvent("w", 1);
             injector.SendKeyEvent("NoSuchKey", 1);
             injector.SendKeyEvent("Space", 0);
+            injector.SendKeyEvent("F5", 1);
             await injector.SendCharByCharAsync("hi");
-        }, 6);
+        }, 7);
 
         Assert.Equal(new[]
         {
             "win32: SendInput key vk=0x57 W down",
             "win32: SendInput key vk=0x20 SPACE up",
+            "win32: SendInput key vk=0x74 F5 down",
             "win32: SendInput unicode U+0068 'h' down",
             "win32: SendInput unicode U+0068 'h' up",
             "win32: SendInput unicode U+0069 'i' down",

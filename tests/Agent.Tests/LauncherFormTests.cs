@@ -48,8 +48,10 @@ public class LauncherFormTests
         form.OnUpdateProgressChanged += messages.Add;
         form.Show();
 
-        // Play's awaits come back to this thread, as to the UI thread in the program.
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        // Mono's WindowsFormsSynchronizationContext posts to the first thread that used it, another
+        // test's when they run in parallel; without a context Play resumes on the pool and its
+        // progress reaches the form through BeginInvoke, pumped here.
+        SynchronizationContext.SetSynchronizationContext(null);
         var play = form.PlayAsync();
         while (!play.IsCompleted) Application.DoEvents();
         return (config, messages);

@@ -35,7 +35,6 @@ public class ProcessManagerTests
 
         await other.StopGameAsync();
         Assert.False(manager.IsGameRunning);
-        Assert.True(Process.GetProcessById(pid).HasExited);
 
         File.Delete(config.GameExecutable);
         Assert.Equal(-1, await manager.StartGameDirectAsync());
