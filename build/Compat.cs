@@ -3,7 +3,7 @@ using System.Diagnostics;
 
 namespace System.Windows.Forms
 {
-    public enum HighDpiMode { DpiUnaware, SystemAware, PerMonitor, PerMonitorV2, DpiUnawareGdiScaled }
+    enum HighDpiMode { DpiUnaware, SystemAware, PerMonitor, PerMonitorV2, DpiUnawareGdiScaled }
 
     static class ApplicationCompat
     {
@@ -18,7 +18,7 @@ namespace System.Windows.Forms
 namespace System.Threading
 {
     /// <summary>A timer whose ticks are awaited, one at a time, as in newer .NET.</summary>
-    public sealed class PeriodicTimer : IDisposable
+    sealed class PeriodicTimer : IDisposable
     {
         readonly TimeSpan _period;
         readonly CancellationTokenSource _disposed = new();

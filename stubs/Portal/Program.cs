@@ -33,14 +33,21 @@ var accounts = File.ReadAllLines(Arg("--accounts", null))
     .Select((line, i) => (Parts: line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries), Id: i + 1))
     .Where(a => a.Parts.Length == 3)
     .ToDictionary(a => a.Parts[0], a => new Account(a.Id, a.Parts[0], a.Parts[1], a.Parts[2]), StringComparer.OrdinalIgnoreCase);
-var tokens = new ConcurrentDictionary<string, Account>();
+// Issued tokens are kept in --out, so they outlive a restart of the portal as a real login server's do.
+var outDir = Directory.CreateDirectory(Arg("--out", "portal-out")).FullName;
+var tokenFile = Path.Combine(outDir, "tokens.txt");
+var tokens = new ConcurrentDictionary<string, Account>((File.Exists(tokenFile) ? File.ReadAllLines(tokenFile) : [])
+    .Select(line => line.Split(' ', 2)).Where(p => p.Length == 2 && accounts.ContainsKey(p[1]))
+    .ToDictionary(p => p[0], p => accounts[p[1]]));
 var agents = new ConcurrentDictionary<string, AgentLink>(StringComparer.OrdinalIgnoreCase);
 AgentLink? current = null;
 var mime = new FileExtensionContentTypeProvider();
-var peer = new AppPeer(SendToAgentAsync, () => turnUrl, Arg("--out", "portal-out"));
+var peer = new AppPeer(SendToAgentAsync, () => turnUrl, outDir);
 
 var builder = WebApplication.CreateBuilder();
 builder.Logging.SetMinimumLevel(LogLevel.Warning);
+// A stopped portal drops its agents at once, so they see the broker gone.
+builder.Host.ConfigureHostOptions(o => o.ShutdownTimeout = TimeSpan.FromSeconds(1));
 var cert = X509Certificate2.CreateFromPemFile(Path.Combine(certDir, "server.crt"), Path.Combine(certDir, "server.key"));
 builder.WebHost.ConfigureKestrel(k =>
 {
@@ -98,6 +105,7 @@ async Task SiteAsync(HttpContext ctx)
         }
         var token = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
         tokens[token] = acc;
+        File.AppendAllText(tokenFile, $"{token} {acc.Email}\n");
         Console.WriteLine($"login: {acc.Email} ({req.DeviceName})");
         await ctx.Response.WriteAsJsonAsync(new { token, user = new { id = acc.Id, name = acc.Name, email = acc.Email } });
         return;
