@@ -29,7 +29,7 @@ public sealed class AgentPanel : Form
     private readonly TransparentLabel _nameLabel;
     private readonly TextBox _nameBox;
     private readonly System.Windows.Forms.Timer _timer;
-    public List<GameEvent> Events { get; }
+    public List<GameEvent> GameEvents { get; }
 
     public AgentPanel(Action<string, string> notify, Action onEventNotified, Action showLogin, Action logout,
         Func<string> getToken, Action<Action<AgentConnectionState, int>> subscribeConnState,
@@ -85,9 +85,9 @@ public sealed class AgentPanel : Form
 
         var eventsLabel = new TransparentLabel { Text = "Eventos del juego", Font = small, ForeColor = CSub, Bounds = new Rectangle(12, 194, 336, 18) };
         var eventsList = new Panel { Bounds = new Rectangle(12, 214, 336, 202), BackColor = CPanel, AutoScroll = true };
-        Events = JsonSerializer.Deserialize<List<GameEvent>>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "game-events.json")))!;
-        for (var i = 0; i < Events.Count; i++)
-            eventsList.Controls.AddRange(BuildEventRow(Events[i], i * 30));
+        GameEvents = JsonSerializer.Deserialize<List<GameEvent>>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "game-events.json")))!;
+        for (var i = 0; i < GameEvents.Count; i++)
+            eventsList.Controls.AddRange(BuildEventRow(GameEvents[i], i * 30));
 
         Controls.AddRange(new Control[] { _nameBox, _nameLabel, renameBtn, _stateLabel, loginBtn, logoutBtn, liveToolBtn, pwdLabel, pwdBox, saveBtn, eventsLabel, eventsList });
 
@@ -140,7 +140,7 @@ public sealed class AgentPanel : Form
 
     public void RefreshEvents()
     {
-        foreach (var ev in Events)
+        foreach (var ev in GameEvents)
         {
             ev.CountdownLabel.Text = ev.GetCountdownString();
             var remaining = ev.GetRemaining();

@@ -13,7 +13,7 @@ public class AgentPanelTests
     {
         var balloons = new List<string>();
         using var panel = Panel(balloons);
-        var ev = panel.Events[0];
+        var ev = panel.GameEvents[0];
 
         ev.NextTime = DateTime.Now.TimeOfDay + TimeSpan.FromSeconds(1);
         panel.RefreshEvents();
@@ -33,7 +33,7 @@ public class AgentPanelTests
         var balloons = new List<string>();
         using var panel = Panel(balloons);
         panel.Show();
-        var ev = panel.Events[0];
+        var ev = panel.GameEvents[0];
 
         ev.SpeakerButton.PerformClick();
         ev.NextTime = DateTime.Now.TimeOfDay + TimeSpan.FromSeconds(1);
