@@ -40,6 +40,8 @@ public sealed class AppPeer(Func<string, Task> sendToAgent, Func<string?> turnUr
                 ApplyEarlyIce();
                 var answer = _pc.createAnswer(null);
                 await _pc.setLocalDescription(answer);
+                // The app opens its own input channel, which the agent serves in its ondatachannel handler.
+                Watch(_dc = await _pc.createDataChannel("input"));
                 Console.WriteLine("app: answering the agent's offer");
                 await SendDescriptionAsync(answer);
                 break;
@@ -137,7 +139,8 @@ public sealed class AppPeer(Func<string, Task> sendToAgent, Func<string?> turnUr
         pc.ondatachannel += dc =>
         {
             Console.WriteLine($"app: data channel '{dc.label}' opened by the agent");
-            Watch(_dc = dc);
+            Watch(dc);
+            _dc ??= dc;
         };
         pc.OnVideoFrameReceived += (_, _, frame) =>
         {

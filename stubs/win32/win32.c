@@ -56,6 +56,10 @@ int GetWindowTextW(HANDLE h, uint16_t *buf, int max) { if (max > 0) buf[0] = 0; 
 int SetWindowRgn(HANDLE h, HANDLE rgn, BOOL redraw) { return 0; }
 BOOL ReleaseCapture(void) { return 1; }
 HANDLE SendMessage(HANDLE h, DWORD msg, HANDLE wp, HANDLE lp) { return 0; }
+/* WebView2's control answers WM_PAINT itself: no window exists, so there is no display context to give. */
+typedef struct { HANDLE hdc; BOOL fErase; RECT rcPaint; BOOL fRestore, fIncUpdate; uint8_t reserved[32]; } PAINTSTRUCT;
+HANDLE BeginPaint(HANDLE h, PAINTSTRUCT *ps) { memset(ps, 0, sizeof *ps); return 0; }
+BOOL EndPaint(HANDLE h, const PAINTSTRUCT *ps) { return 1; }
 
 /* ---- user32: screen and input ---- */
 static int screen_w, screen_h, cursor_x, cursor_y;

@@ -1,0 +1,56 @@
+using System.Collections.Concurrent;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
+using Xunit;
+
+namespace Agent.Tests;
+
+// Runs against the portal stand-in, which serves https://updates-cdn.example from $PORTAL_FILES/updates-cdn.example.
+[Collection("AppData")]
+public class UpdateCheckerTests
+{
+    // TrayApp as Program builds it. No AgentUpdater.exe is beside the tests, so its handler stops at
+    // the lookup instead of starting one and ending this process's message loop (the run does that).
+    [Fact]
+    public void A10_UpdateClientFindsANewerVersion_AndTheTrayLooksForTheUpdaterBesideTheAgent()
+    {
+        var served = Path.Combine(Environment.GetEnvironmentVariable("PORTAL_FILES") ?? "", "updates-cdn.example");
+        Directory.CreateDirectory(served);
+        File.WriteAllText(Path.Combine(served, "launcher-version.txt"), "9.9.9");
+        var log = new LogLines();
+        var loggerFactory = LoggerFactory.Create(b => b.AddProvider(log));
+        var config = new AgentConfiguration();
+        var processManager = new ProcessManager(config, NullLogger<ProcessManager>.Instance);
+        var gameUpdater = new GameUpdater(Path.Combine(AppContext.BaseDirectory, "game"), "https://updates-cdn.belvirel.com", NullLogger<GameUpdater>.Instance);
+        using var launcher = new LauncherForm(processManager, gameUpdater, config, Path.GetTempFileName(), NullLogger<LauncherForm>.Instance, "2.1");
+        // Mono's Windows Forms context posts to the first UI thread the process saw; without one,
+        // continuations run on the pool.
+        SynchronizationContext.SetSynchronizationContext(null);
+        using var tray = new TrayApp(new AgentService(config, loggerFactory), launcher, config, Path.GetTempFileName(),
+            processManager, gameUpdater, loggerFactory);
+        string? raised = null;
+        tray.UpdateChecker.UpdateAvailable += v => raised = v;
+        // The message loop's first idle opens the launcher and the panel.
+        Application.RaiseIdle(EventArgs.Empty);
+
+        launcher.Controls.OfType<Button>().Single(b => b.Text == "Update Client").PerformClick();
+        var notFound = $"AgentUpdater.exe NOT FOUND at {Path.Combine(AppContext.BaseDirectory, "AgentUpdater.exe")} — cannot auto-update";
+        for (var i = 0; i < 200 && !log.Lines.Contains(notFound); i++) { Application.DoEvents(); Thread.Sleep(50); }
+
+        Assert.Equal("9.9.9", raised);
+        Assert.Contains("UPDATE AVAILABLE: 9.9.9", log.Lines);
+        Assert.Contains(notFound, log.Lines);
+        Application.OpenForms.OfType<AgentPanel>().Single().Dispose();
+    }
+
+    private sealed class LogLines : ILoggerProvider, ILogger
+    {
+        public readonly ConcurrentQueue<string> Lines = new();
+        public ILogger CreateLogger(string categoryName) => this;
+        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+        public bool IsEnabled(LogLevel logLevel) => true;
+        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception,
+            Func<TState, Exception?, string> formatter) => Lines.Enqueue(formatter(state, exception));
+        public void Dispose() { }
+    }
+}
