@@ -557,8 +557,9 @@ public sealed class AgentService : IDisposable
 
                     // Validate the process still exists - stale selection means await user choice
                     var pidIsAlive = false;
-                    // Any exception from GetProcessById counts as the process being gone.
-                    try { Process.GetProcessById(pid); pidIsAlive = true; }
+                    // Any exception from GetProcessById counts as the process being gone; Mono still finds an
+                    // exited child of this process, hence HasExited.
+                    try { pidIsAlive = !Process.GetProcessById(pid).HasExited; }
                     catch { }
 
                     if (!pidIsAlive)

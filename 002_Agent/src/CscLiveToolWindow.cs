@@ -250,6 +250,7 @@ public sealed class LiveToolWindow : Form
             else
             {
                 Log.Warning(e.InitializationException, "LiveToolWindow: WebView2 initialization failed");
+                _webView.Visible = false; // nothing to show; under Mono its WM_PAINT handler would repeat forever
             }
         };
 

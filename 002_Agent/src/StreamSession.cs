@@ -1599,8 +1599,8 @@ public sealed class StreamSession : IAsyncDisposable
             try
             {
                 // GetProcessById throws when no process has this PID, which reads as gone.
-                Process.GetProcessById(_selectedPid);
-                return true;
+                // Mono still finds a child this process started after it exited, hence HasExited.
+                return !Process.GetProcessById(_selectedPid).HasExited;
             }
             catch { return false; }
         }

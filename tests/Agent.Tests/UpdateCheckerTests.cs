@@ -23,15 +23,15 @@ public class UpdateCheckerTests
         var processManager = new ProcessManager(config, NullLogger<ProcessManager>.Instance);
         var gameUpdater = new GameUpdater(Path.Combine(AppContext.BaseDirectory, "game"), "https://updates-cdn.belvirel.com", NullLogger<GameUpdater>.Instance);
         using var launcher = new LauncherForm(processManager, gameUpdater, config, Path.GetTempFileName(), NullLogger<LauncherForm>.Instance, "2.1");
-        // Mono's Windows Forms context posts to the first UI thread the process saw; without one,
-        // continuations run on the pool.
-        SynchronizationContext.SetSynchronizationContext(null);
         using var tray = new TrayApp(new AgentService(config, loggerFactory), launcher, config, Path.GetTempFileName(),
             processManager, gameUpdater, loggerFactory);
         string? raised = null;
         tray.UpdateChecker.UpdateAvailable += v => raised = v;
         // The message loop's first idle opens the launcher and the panel.
         Application.RaiseIdle(EventArgs.Empty);
+        // Mono's Windows Forms context (put back by every control made) posts to the first UI
+        // thread the process saw, maybe another test's; without one, the check resumes on the pool.
+        SynchronizationContext.SetSynchronizationContext(null);
 
         launcher.Controls.OfType<Button>().Single(b => b.Text == "Update Client").PerformClick();
         var notFound = $"AgentUpdater.exe NOT FOUND at {Path.Combine(AppContext.BaseDirectory, "AgentUpdater.exe")} — cannot auto-update";

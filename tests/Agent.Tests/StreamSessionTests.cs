@@ -1,0 +1,175 @@
+using System.Collections.Concurrent;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using Microsoft.Extensions.Logging.Abstractions;
+using SIPSorcery.Net;
+using SIPSorceryMedia.Abstractions;
+using Xunit;
+
+namespace Agent.Tests;
+
+// The app's side is the stand-in peer connection, talking to AgentService through a broker socket as
+// the portal relays it; the agent streams the Xvfb screen with the game stand-in on it.
+// The agent connects with the stored token, and game/ is shared with ProcessManagerTests.
+[Collection("AppData")]
+public class StreamSessionTests : IDisposable
+{
+    // LAN mode keeps host candidates, except those on 127.0.0.1, so the agent binds another loopback address.
+    private readonly AgentConfiguration _config = new() { LocalIpAddress = "127.0.0.3", PreferredEncoder = "cpu" };
+    private readonly string? _savedToken = SecureStorage.LoadToken();
+    private readonly Broker _broker = new();
+    private readonly AgentService _agent;
+    private readonly RTCPeerConnection _app = new(new RTCConfiguration());
+    private readonly BlockingCollection<byte[]> _video = new();
+    private Broker.Socket? _ws;
+
+    public StreamSessionTests()
+    {
+        SecureStorage.SaveToken("tok-stream");
+        Directory.CreateDirectory(Path.GetDirectoryName(_config.GameExecutable)!);
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "main.exe"), _config.GameExecutable, true);
+        _agent = new AgentService(_config, NullLoggerFactory.Instance);
+        Task.Run(() => _agent.StartAsync());
+        _app.OnVideoFrameReceived += (_, _, sample) => _video.Add(sample);
+    }
+
+    public void Dispose()
+    {
+        // Stop ends the game and the session (its ffmpeg) before the agent goes.
+        if (_ws != null)
+        {
+            _ws.Send("{\"type\":\"control\",\"action\":\"stop\"}");
+            while (_ws.Receive() != "{\"type\":\"status\",\"state\":\"idle\"}") { }
+        }
+        _agent.Dispose();
+        _broker.Dispose();
+        _app.close();
+        if (_savedToken != null) SecureStorage.SaveToken(_savedToken); else SecureStorage.ClearToken();
+    }
+
+    [Fact]
+    public async Task A6_TheAppsOfferIsAnswered_AndTheScreenArrivesAsH264()
+    {
+        await StreamAsync();
+
+        Assert.True(_video.TryTake(out var sample, 15000), "no video sample");
+        // An access unit starting with its sequence parameter set: a keyframe a decoder can start on.
+        Assert.Equal(new byte[] { 0, 0, 0, 1, 0x67 }, sample.Take(5));
+    }
+
+    [Fact]
+    public async Task A8_AppBackgroundStopsTheVideo_AppForegroundResumesIt()
+    {
+        var channel = await StreamAsync();
+        Assert.True(_video.TryTake(out _, 15000), "no video sample");
+
+        channel.send("{\"t\":\"app_background\"}");
+        await Task.Delay(1000);  // samples already on their way
+        while (_video.TryTake(out _)) { }
+        Assert.False(_video.TryTake(out _, 2000), "video kept coming in the background");
+
+        channel.send("{\"t\":\"app_foreground\"}");
+        Assert.True(_video.TryTake(out _, 15000), "video did not resume");
+    }
+
+    /// <summary>Starts the game, offers from the app in LAN mode and picks the game's PID, until connected.</summary>
+    private async Task<RTCDataChannel> StreamAsync()
+    {
+        var pid = await new ProcessManager(_config, NullLogger<ProcessManager>.Instance).StartGameDirectAsync();
+        _ws = _broker.Next();
+        var channel = await _app.createDataChannel("input");
+        _app.addTrack(new MediaStreamTrack(new List<VideoFormat> { new(VideoCodecsEnum.H264, 96) }, MediaStreamStatusEnum.RecvOnly));
+        var offer = _app.createOffer(null);
+        await _app.setLocalDescription(offer);
+        _ws.Send("{\"type\":\"set_ice_mode\",\"mode\":\"lan\"}");
+        _ws.Send(JsonSerializer.Serialize(new { type = "offer", sdp = new { type = "offer", offer.sdp } }));
+        // Under Mono the game's process is named mono-sgen, so the agent finds no instance by name
+        // and keeps the offer until the app picks one.
+        _ws.Send($"{{\"type\":\"select_instance\",\"pid\":{pid}}}");
+        string answer;
+        while (!(answer = _ws.Receive()).StartsWith("{\"type\":\"answer\"")) { }
+        var sdp = JsonDocument.Parse(answer).RootElement.GetProperty("sdp").GetProperty("sdp").GetString();
+        _app.setRemoteDescription(new RTCSessionDescriptionInit { type = RTCSdpType.answer, sdp = sdp });
+        // The answer holds the agent's host candidate, which the app dials as the offerer.
+        for (var i = 0; i < 50 && _app.connectionState != RTCPeerConnectionState.connected; i++) await Task.Delay(100);
+        Assert.Equal(RTCPeerConnectionState.connected, _app.connectionState);
+        return channel;
+    }
+
+    /// <summary>
+    /// The broker's end at PrivateConfig.BackendUrl (Mono's HttpListener cannot accept WebSockets):
+    /// upgrades are queued, other requests (/ice-servers) get 404. Text frames up to 64 KiB, as SDP
+    /// needs more than AgentServiceTests' broker carries.
+    /// </summary>
+    private sealed class Broker : IDisposable
+    {
+        private readonly TcpListener _listener = new(IPAddress.Loopback, new Uri(PrivateConfig.BackendUrl).Port);
+        private readonly BlockingCollection<Socket> _sockets = new();
+
+        public Broker()
+        {
+            _listener.Start();
+            Task.Run(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        var tcp = _listener.AcceptTcpClient();
+                        tcp.ReceiveTimeout = 40000;  // the agent waits 15 s for a game window before answering
+                        var stream = tcp.GetStream();
+                        var head = new StringBuilder();
+                        for (int b; !head.ToString().EndsWith("\r\n\r\n") && (b = stream.ReadByte()) >= 0;) head.Append((char)b);
+                        var key = Regex.Match(head.ToString(), @"Sec-WebSocket-Key:\s*(\S+)", RegexOptions.IgnoreCase);
+                        var accept = Convert.ToBase64String(SHA1.Create().ComputeHash(Encoding.ASCII.GetBytes(key.Groups[1].Value + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
+                        var reply = Encoding.ASCII.GetBytes(key.Success
+                            ? $"HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: {accept}\r\n\r\n"
+                            : "HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+                        stream.Write(reply, 0, reply.Length);
+                        if (key.Success) _sockets.Add(new Socket(stream)); else tcp.Close();
+                    }
+                }
+                catch (Exception) { } // the listener was stopped
+            });
+        }
+
+        public Socket Next() => _sockets.TryTake(out var s, 20000) ? s : throw new TimeoutException("the agent did not connect");
+
+        public void Dispose() => _listener.Stop();
+
+        public sealed class Socket(NetworkStream stream)
+        {
+            public void Send(string text)
+            {
+                var data = Encoding.UTF8.GetBytes(text);
+                var head = data.Length < 126 ? new byte[] { 0x81, (byte)data.Length } : new byte[] { 0x81, 126, (byte)(data.Length >> 8), (byte)data.Length };
+                stream.Write(head.Concat(data).ToArray(), 0, head.Length + data.Length);
+            }
+
+            /// <summary>The next text message; client frames are always masked, pings are skipped.</summary>
+            public string Receive()
+            {
+                var head = Read(2);
+                var length = head[1] & 0x7F;
+                if (length == 126) { var ext = Read(2); length = ext[0] << 8 | ext[1]; }
+                var mask = Read(4);
+                var data = Read(length);
+                for (var i = 0; i < data.Length; i++) data[i] ^= mask[i % 4];
+                return (head[0] & 0x0F) == 1 ? Encoding.UTF8.GetString(data) : Receive();
+            }
+
+            private byte[] Read(int count)
+            {
+                var buffer = new byte[count];
+                for (int n = 0, r; n < count; n += r)
+                    if ((r = stream.Read(buffer, n, count - n)) == 0) throw new EndOfStreamException();
+                return buffer;
+            }
+        }
+    }
+}
