@@ -30,7 +30,9 @@ public class ProcessManagerTests
         Assert.True(pid > 0);
         Assert.Contains($"Juego iniciado (PID {pid})", steps);
         // Another instance, as AgentService holds beside Program's, sees the same game.
+        // Polled: the started child execs the runtime a moment after Process.Start returns.
         var other = new ProcessManager(config, NullLogger<ProcessManager>.Instance);
+        for (var i = 0; i < 50 && !other.IsGameRunning; i++) await Task.Delay(100);
         Assert.True(other.IsGameRunning);
 
         await other.StopGameAsync();
