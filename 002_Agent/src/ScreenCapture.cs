@@ -10,6 +10,9 @@ public sealed class ScreenCapture : IDisposable
     private readonly ILogger<ScreenCapture> _logger;
     private FFmpegVideoSource _source;
 
+    /// <summary>The rectangle the last Initialise captures.</summary>
+    public Rectangle Bounds { get; private set; }
+
     public ScreenCapture(AgentConfiguration config, ILogger<ScreenCapture> logger)
     {
         _config = config;
@@ -22,7 +25,7 @@ public sealed class ScreenCapture : IDisposable
     /// </summary>
     public FFmpegVideoSource Initialise(Rectangle? bounds, int initialBitrateKbps = 0, bool forceVerySlowPreset = false)
     {
-        var rect = bounds ?? Screen.PrimaryScreen.Bounds;
+        var rect = Bounds = bounds ?? Screen.PrimaryScreen.Bounds;
         // Names other than the known ones ("auto" included) leave the choice to GpuDetector.
         var encoder = forceVerySlowPreset ? "libx264"
             : FfmpegEncoder(_config.PreferredEncoder)

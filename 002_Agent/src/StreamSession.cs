@@ -206,6 +206,7 @@ public sealed class StreamSession : IAsyncDisposable
         _capture = new ScreenCapture(_config, _loggerFactory.CreateLogger<ScreenCapture>());
         // Initialise with stored bitrate so first encode uses the correct target.
         var videoSource = _capture.Initialise(_gameWindowInfo?.ClientBounds, initialBitrateKbps: _maxBitrateKbps);
+        _captureRect = _capture.Bounds;
 
         _logger.LogInformation("Step: initialising audio");
         _audioSource = new LoopbackAudioSource(_loggerFactory.CreateLogger<LoopbackAudioSource>(), _config.AudioCodec);
@@ -829,6 +830,7 @@ public sealed class StreamSession : IAsyncDisposable
         _logger.LogInformation("Step: initialising capture");
         _capture = new ScreenCapture(_config, _loggerFactory.CreateLogger<ScreenCapture>());
         var videoSource = _capture.Initialise(_gameWindowInfo?.ClientBounds, initialBitrateKbps: _maxBitrateKbps);
+        _captureRect = _capture.Bounds;
 
         _logger.LogInformation("Step: initialising audio");
         _audioSource = new LoopbackAudioSource(_loggerFactory.CreateLogger<LoopbackAudioSource>(), _config.AudioCodec);
@@ -1730,6 +1732,7 @@ public sealed class StreamSession : IAsyncDisposable
             _capture = new ScreenCapture(_config, _loggerFactory.CreateLogger<ScreenCapture>());
             var source = _capture.Initialise(newBounds,
                 forceVerySlowPreset: forceSoftware || _hardwareEncoderFailed);
+            _captureRect = _capture.Bounds;
 
             // Re-apply an adapted bitrate that differs from the configured default.
             if (_currentBitrateKbps > 0 && _currentBitrateKbps != _config.VideoBitrateKbps)
@@ -1852,8 +1855,8 @@ public sealed class StreamSession : IAsyncDisposable
                         // Moved forward so another starvation restart cannot be requested within
                         // the next 5 s, even if this one is skipped.
                         _lastEncodedFrameTime = DateTime.UtcNow;
-                        // Falls back to _captureRect. A zero-size rectangle means no restart is
-                        // attempted.
+                        // Falls back to _captureRect, the rectangle the running capture was
+                        // started on (the whole screen when no game window was found).
                         Rectangle bounds = _gameWindowInfo?.ClientBounds ?? _captureRect;
                         if (bounds.Width > 0 && bounds.Height > 0)
                             _ = Task.Run(() => RestartCaptureAsync(bounds, false));

@@ -204,7 +204,7 @@ public sealed class TrayApp : ApplicationContext
 
     private void OnOpenLauncher(object sender, EventArgs e)
     {
-        _launcherForm.RestoreFromTray();
+        ActivateLauncher();
     }
 
     private void OpenPanelOnce(object sender, EventArgs e)

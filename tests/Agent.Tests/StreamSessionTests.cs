@@ -77,6 +77,22 @@ public class StreamSessionTests : IDisposable
         Assert.True(_video.TryTake(out _, 15000), "video did not resume");
     }
 
+    [Fact]
+    public async Task A8_StreamStatsReportTheCapturedSize()
+    {
+        var channel = await StreamAsync();
+        var stats = new BlockingCollection<JsonElement>();
+        channel.onmessage += (_, _, data) =>
+        {
+            var message = JsonDocument.Parse(data).RootElement;
+            if (message.GetProperty("t").GetString() == "stream_stats") stats.Add(message);
+        };
+
+        Assert.True(stats.TryTake(out var first, 15000), "no stream_stats");
+        // No game window is found here, so the whole screen is captured.
+        Assert.Equal(Screen.PrimaryScreen.Bounds.Size, new Size(first.GetProperty("width").GetInt32(), first.GetProperty("height").GetInt32()));
+    }
+
     /// <summary>Starts the game, offers from the app in LAN mode and picks the game's PID, until connected.</summary>
     private async Task<RTCDataChannel> StreamAsync()
     {

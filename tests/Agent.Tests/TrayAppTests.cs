@@ -10,15 +10,16 @@ public class TrayAppTests
 {
     // Everything is built on the test's own thread, where its windows and timers live. Under Mono a
     // message loop there could not be ended (Application.Exit posts its quit to the first UI thread,
-    // maybe another test's), so the loop's first idle is raised by hand. Without a synchronization
-    // context (Mono's also posts to that first thread) the agent's loop runs on the pool.
+    // maybe another test's), so the loop's first idle is raised by hand. Mono's synchronization
+    // context also posts to that first thread, so TrayApp gets one that runs its posts on the
+    // caller's thread, and the agent's loop runs on the pool.
     private static void WithTray(Action<LauncherForm, AgentService> test)
     {
         var savedToken = SecureStorage.LoadToken();
         SecureStorage.SaveToken("tok-tray");
         Application.DoEvents(); // drops a quit an earlier Exit left here, which would end the login dialog
         WindowsFormsSynchronizationContext.AutoInstall = false;
-        SynchronizationContext.SetSynchronizationContext(null);
+        SynchronizationContext.SetSynchronizationContext(new InlineContext());
         var config = new AgentConfiguration();
         var configPath = Path.GetTempFileName();
         var processManager = new ProcessManager(config, NullLogger<ProcessManager>.Instance);
@@ -37,6 +38,7 @@ public class TrayAppTests
             launcher.Dispose();
             foreach (var panel in Application.OpenForms.OfType<AgentPanel>().ToArray()) panel.Dispose();
             ToolStripManager.FindToolStrip("").Dispose(); // so the next test finds its own menu
+            SynchronizationContext.SetSynchronizationContext(null);
             WindowsFormsSynchronizationContext.AutoInstall = true;
             if (savedToken != null) SecureStorage.SaveToken(savedToken); else SecureStorage.ClearToken();
         }
@@ -71,6 +73,19 @@ public class TrayAppTests
     });
 
     [Fact]
+    public void Launcher_ClosedByItsUser_ComesBackFromTheTrayMenu() => WithTray((launcher, _) =>
+    {
+        launcher.Close(); // as its close button does
+
+        Click("Launcher");
+
+        var reopened = Application.OpenForms.OfType<LauncherForm>().Single();
+        Assert.NotSame(launcher, reopened);
+        Assert.True(reopened.Visible);
+        reopened.Dispose();
+    });
+
+    [Fact]
     public void Exit_ClosesTheLauncher_AndStopsTheAgent() => WithTray((launcher, agent) =>
     {
         DateTime? lastState = null;
@@ -83,4 +98,10 @@ public class TrayAppTests
         Assert.True(launcher.IsDisposed);
         Assert.True(DateTime.UtcNow - lastState > TimeSpan.FromSeconds(1.2)); // the countdown stopped
     });
+}
+
+/// <summary>Runs what TrayApp posts to its UI context on the posting thread.</summary>
+internal sealed class InlineContext : SynchronizationContext
+{
+    public override void Post(SendOrPostCallback d, object? state) => d(state);
 }

@@ -22,6 +22,9 @@ public class UpdateCheckerTests
         var config = new AgentConfiguration();
         var processManager = new ProcessManager(config, NullLogger<ProcessManager>.Instance);
         var gameUpdater = new GameUpdater(Path.Combine(AppContext.BaseDirectory, "game"), "https://updates-cdn.belvirel.com", NullLogger<GameUpdater>.Instance);
+        // TrayApp posts its launcher work to the context it is built on (see TrayAppTests).
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        SynchronizationContext.SetSynchronizationContext(new InlineContext());
         using var launcher = new LauncherForm(processManager, gameUpdater, config, Path.GetTempFileName(), NullLogger<LauncherForm>.Instance, "2.1");
         using var tray = new TrayApp(new AgentService(config, loggerFactory), launcher, config, Path.GetTempFileName(),
             processManager, gameUpdater, loggerFactory);
@@ -29,9 +32,10 @@ public class UpdateCheckerTests
         tray.UpdateChecker.UpdateAvailable += v => raised = v;
         // The message loop's first idle opens the launcher and the panel.
         Application.RaiseIdle(EventArgs.Empty);
-        // Mono's Windows Forms context (put back by every control made) posts to the first UI
-        // thread the process saw, maybe another test's; without one, the check resumes on the pool.
+        // Mono's Windows Forms context posts to the first UI thread the process saw, maybe another
+        // test's; without one, the check resumes on the pool.
         SynchronizationContext.SetSynchronizationContext(null);
+        WindowsFormsSynchronizationContext.AutoInstall = true;
 
         launcher.Controls.OfType<Button>().Single(b => b.Text == "Update Client").PerformClick();
         var notFound = $"AgentUpdater.exe NOT FOUND at {Path.Combine(AppContext.BaseDirectory, "AgentUpdater.exe")} — cannot auto-update";
