@@ -1,11 +1,7 @@
-using System.Collections.Concurrent;
 using System.Diagnostics;
-using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using Xunit;
@@ -88,110 +84,5 @@ public class AgentServiceTests : IDisposable
         Assert.Equal("Error: Error handling message: {\"pid\":1}",
             Assert.Single(_log.Lines, l => l.StartsWith("Error: Error handling message")));
         Assert.Contains(_log.Lines, l => l == $"Warning: PID {pid} is not a running game instance — not closing");
-    }
-
-    private sealed class LogLines : ILoggerProvider, ILogger
-    {
-        public readonly ConcurrentQueue<string> Lines = new();
-        public ILogger CreateLogger(string categoryName) => this;
-        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
-        public bool IsEnabled(LogLevel logLevel) => true;
-        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception,
-            Func<TState, Exception?, string> formatter) => Lines.Enqueue($"{logLevel}: {formatter(state, exception)}");
-        public void Dispose() { }
-    }
-
-    /// <summary>
-    /// The broker's end at PrivateConfig.BackendUrl, written by hand because Mono's
-    /// HttpListener has no AcceptWebSocketAsync: WebSocket upgrades are queued for the test, other
-    /// requests (the agent's /ice-servers) get 404. Only short unfragmented text frames are needed.
-    /// </summary>
-    private sealed class Broker : IDisposable
-    {
-        private readonly TcpListener _listener = new(IPAddress.Loopback, new Uri(PrivateConfig.BackendUrl).Port);
-        private readonly BlockingCollection<Connection> _upgrades = new();
-
-        public Broker()
-        {
-            _listener.Start();
-            Task.Run(AcceptLoop);
-        }
-
-        public Connection Next() =>
-            _upgrades.TryTake(out var c, 20000) ? c : throw new TimeoutException("the agent did not connect");
-
-        private void AcceptLoop()
-        {
-            try
-            {
-                while (true)
-                {
-                    var tcp = _listener.AcceptTcpClient();
-                    tcp.ReceiveTimeout = 20000;
-                    var stream = tcp.GetStream();
-                    string? line, key = null;
-                    while ((line = ReadLine(stream)) != "")
-                        if (line.StartsWith("Sec-WebSocket-Key:", StringComparison.OrdinalIgnoreCase))
-                            key = line.Substring(18).Trim();
-                    if (key == null)
-                    {
-                        Write(stream, Encoding.ASCII.GetBytes("HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"));
-                        tcp.Close();
-                        continue;
-                    }
-                    var accept = Convert.ToBase64String(SHA1.Create().ComputeHash(
-                        Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
-                    Write(stream, Encoding.ASCII.GetBytes("HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\n" +
-                        $"Connection: Upgrade\r\nSec-WebSocket-Accept: {accept}\r\n\r\n"));
-                    _upgrades.Add(new Connection(tcp));
-                }
-            }
-            catch (Exception) { } // the listener was stopped
-        }
-
-        private static string ReadLine(Stream s)
-        {
-            var line = new StringBuilder();
-            for (int b; (b = s.ReadByte()) != '\n';)
-                if (b < 0) throw new EndOfStreamException();
-                else if (b != '\r') line.Append((char)b);
-            return line.ToString();
-        }
-
-        private static void Write(Stream s, byte[] bytes) => s.Write(bytes, 0, bytes.Length);
-
-        public void Dispose() => _listener.Stop();
-
-        public sealed class Connection(TcpClient tcp) : IDisposable
-        {
-
-            public void Send(string text)
-            {
-                var data = Encoding.UTF8.GetBytes(text);
-                Write(tcp.GetStream(), new byte[] { 0x81, (byte)data.Length }.Concat(data).ToArray());
-            }
-
-            /// <summary>Client frames are always masked; lengths over 65535 are not needed here.</summary>
-            public string Receive()
-            {
-                var head = Read(2);
-                var length = head[1] & 0x7F;
-                if (length == 126) { var ext = Read(2); length = ext[0] << 8 | ext[1]; }
-                var mask = Read(4);
-                var data = Read(length);
-                for (var i = 0; i < data.Length; i++) data[i] ^= mask[i % 4];
-                return Encoding.UTF8.GetString(data);
-            }
-
-            private byte[] Read(int count)
-            {
-                var buffer = new byte[count];
-                for (int n = 0, r; n < count; n += r)
-                    if ((r = tcp.GetStream().Read(buffer, n, count - n)) == 0) throw new EndOfStreamException();
-                return buffer;
-            }
-
-            public void Dispose() => tcp.Close();
-        }
     }
 }

@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
@@ -38,23 +37,12 @@ public class UpdateCheckerTests
         WindowsFormsSynchronizationContext.AutoInstall = true;
 
         launcher.Controls.OfType<Button>().Single(b => b.Text == "Update Client").PerformClick();
-        var notFound = $"AgentUpdater.exe NOT FOUND at {Path.Combine(AppContext.BaseDirectory, "AgentUpdater.exe")} — cannot auto-update";
+        var notFound = $"Error: AgentUpdater.exe NOT FOUND at {Path.Combine(AppContext.BaseDirectory, "AgentUpdater.exe")} — cannot auto-update";
         for (var i = 0; i < 200 && !log.Lines.Contains(notFound); i++) { Application.DoEvents(); Thread.Sleep(50); }
 
         Assert.Equal("9.9.9", raised);
-        Assert.Contains("UPDATE AVAILABLE: 9.9.9", log.Lines);
+        Assert.Contains("Information: UPDATE AVAILABLE: 9.9.9", log.Lines);
         Assert.Contains(notFound, log.Lines);
         Application.OpenForms.OfType<AgentPanel>().Single().Dispose();
-    }
-
-    private sealed class LogLines : ILoggerProvider, ILogger
-    {
-        public readonly ConcurrentQueue<string> Lines = new();
-        public ILogger CreateLogger(string categoryName) => this;
-        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
-        public bool IsEnabled(LogLevel logLevel) => true;
-        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception,
-            Func<TState, Exception?, string> formatter) => Lines.Enqueue(formatter(state, exception));
-        public void Dispose() { }
     }
 }
