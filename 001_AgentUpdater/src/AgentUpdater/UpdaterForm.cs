@@ -239,10 +239,13 @@ public sealed class UpdaterForm : Form
         }
 
         if (!resp.IsSuccessStatusCode)
+        {
+            resp.Dispose();  // releases the connection before Retry asks again
             throw new Exception(
                 $"Update server returned HTTP {(int)resp.StatusCode} ({resp.ReasonPhrase}).\n" +
                 $"The update package may not be available yet — try again later.\n\n" +
                 $"URL: {ZipUrl}");
+        }
 
         long total = resp.Content.Headers.ContentLength ?? -1L;
         var tmpPath = Path.Combine(AppContext.BaseDirectory, "Agent_update.zip");
