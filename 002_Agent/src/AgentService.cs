@@ -955,7 +955,7 @@ public sealed class AgentService : IDisposable
                                             _logger.LogInformation("Calling CreateAndSendOfferAsync (game already running)");
                                             // Called without a PID or the LAN flag, so
                                             // _lanModeRequested stays set for the next offer.
-                                            await _streamSession.CreateAndSendOfferAsync();
+                                            await (_streamSession?.CreateAndSendOfferAsync() ?? Task.CompletedTask);
                                         }
                                         return;
                                     }
@@ -1124,7 +1124,8 @@ public sealed class AgentService : IDisposable
 
                                         _logger.LogInformation("Calling CreateAndSendOfferAsync (agent-initiated flow)");
                                         // Consumes the one-shot LAN flag.
-                                        await _streamSession.CreateAndSendOfferAsync(pid, _lanModeRequested);
+                                        // A stop or restart may have ended the session meanwhile.
+                                        await (_streamSession?.CreateAndSendOfferAsync(pid, _lanModeRequested) ?? Task.CompletedTask);
                                         _lanModeRequested = false;
                                     }
                                 }
@@ -1146,6 +1147,15 @@ public sealed class AgentService : IDisposable
                             catch (OperationCanceledException)
                             {
                                 _logger.LogInformation("Game startup cancelled");
+                            }
+                            catch (Exception ex)
+                            {
+                                // For example, the game exited while starting and its PID no longer resolves.
+                                _logger.LogError(ex, "Game startup failed");
+                                await SendStatusMessageAsync("Error al iniciar el juego");
+                                await SendGameStateAsync("no_game");
+                                if (_signalingClient?.IsConnected == true)
+                                    await _signalingClient.SendStatusAsync("idle");
                             }
                         });
                     }

@@ -59,8 +59,10 @@ namespace Agent
 
                 return new LoginResult(token, userId, name, emailOut);
             }
-            catch
+            catch (Exception ex)
             {
+                // The caller shows one message for refused logins and failed requests; the log tells them apart.
+                Serilog.Log.Warning(ex, "Login request failed");
                 return null;
             }
         }

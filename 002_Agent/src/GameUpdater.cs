@@ -118,6 +118,8 @@ namespace Agent
                         config.GameVersion = nextVersion;
                     _logger.LogInformation("Successfully updated to version {Version}", currentVersion);
                 }
+                // A cancelled run is not up to date.
+                ct.ThrowIfCancellationRequested();
 
                 _logger.LogInformation("Game is now up-to-date at version {Version}", currentVersion);
                 progress?.Invoke("Game is up-to-date", 100);

@@ -58,7 +58,8 @@ static readonly Color CPlaceholder = Color.FromArgb(100, 100, 130);
         PictureBox? logoPic = null;
         try
         {
-            using var logoStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("Agent.assets.logo.png");
+            // Not disposed: GDI+ reads the image from its stream for the bitmap's lifetime.
+            var logoStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("Agent.assets.logo.png");
             if (logoStream != null)
             {
                 var img = new Bitmap(logoStream);

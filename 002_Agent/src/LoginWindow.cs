@@ -23,6 +23,9 @@ public sealed class LoginWindow : Form
     [DllImport("Gdi32.dll", SetLastError = true)]
     private static extern IntPtr CreateRoundRectRgn(int nLeftRect, int nTopRect, int nRightRect, int nBottomRect, int nWidthEllipse, int nHeightEllipse);
 
+    [DllImport("Gdi32.dll")]
+    private static extern bool DeleteObject(IntPtr hObject);
+
     [DllImport("user32.dll")]
     private static extern int SetWindowRgn(IntPtr hWnd, IntPtr hRgn, bool bRedraw);
 
@@ -172,6 +175,7 @@ public sealed class LoginWindow : Form
         {
             var pathLogin = CreateRoundRectRgn(0, 0, _loginBtn.Width, _loginBtn.Height, 12, 12);
             _loginBtn.Region = Region.FromHrgn(pathLogin);
+            DeleteObject(pathLogin);  // FromHrgn took a copy
 
             _emailBox.BringToFront();
             _passwordBox.BringToFront();
@@ -209,6 +213,7 @@ public sealed class LoginWindow : Form
         {
             var pathRegister = CreateRoundRectRgn(0, 0, registerBtn.Width, registerBtn.Height, 8, 8);
             registerBtn.Region = Region.FromHrgn(pathRegister);
+            DeleteObject(pathRegister);  // FromHrgn took a copy
         };
         Controls.Add(registerBtn);
 
@@ -263,7 +268,8 @@ public sealed class LoginWindow : Form
                 client.Timeout = TimeSpan.FromSeconds(10);
                 var imageBytes = await client.GetByteArrayAsync("https://www.game-portal.example/assets/images/launcher/login-form.jpg");
                 
-                using var ms = new System.IO.MemoryStream(imageBytes);
+                // Not disposed: GDI+ reads the image from its stream for the bitmap's lifetime.
+                var ms = new System.IO.MemoryStream(imageBytes);
                 var bitmap = new Bitmap(ms);
                 
                 // The download runs off the UI thread, so the PictureBox is built and added back

@@ -413,7 +413,7 @@ public sealed class StreamSession : IAsyncDisposable
                 try
                 {
                     // Bad JSON, a missing field or a wrong value type throws inside this try. The
-                    // empty catch below then drops the message without logging.
+                    // catch below then logs and drops the message.
                     var msg = JsonDocument.Parse(System.Text.Encoding.UTF8.GetString(data));
                     var type = msg.RootElement.GetProperty("t").GetString();
 
@@ -554,7 +554,10 @@ public sealed class StreamSession : IAsyncDisposable
                         _logger.LogInformation("App foregrounded — video resumed");
                     }
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    _logger.LogWarning(ex, "DataChannel message error");
+                }
             };
         };
 
@@ -650,6 +653,17 @@ public sealed class StreamSession : IAsyncDisposable
                     int down = msg.RootElement.GetProperty("d").GetInt32();
                     await _inputInjector.SendPhysicalMouseClickDirectAsync(nx, ny, btn, down);
                 }
+                else if (type == "mch" && _inputInjector is not null)
+                {
+                    float nx = Math.Clamp(msg.RootElement.GetProperty("nx").GetSingle(), 0f, 1f);
+                    float ny = Math.Clamp(msg.RootElement.GetProperty("ny").GetSingle(), 0f, 1f);
+                    int btn = msg.RootElement.GetProperty("b").GetInt32();
+                    int holdMs = Math.Clamp(
+                        msg.RootElement.TryGetProperty("holdMs", out var hpHold) ? hpHold.GetInt32() : 500,
+                        50, 5000);
+                    var inj = _inputInjector;
+                    _ = Task.Run(() => inj.SendPhysicalMouseHoldClickAsync(nx, ny, btn, holdMs));
+                }
                 else if (type == "mm" && _inputInjector is not null)
                 {
                     float nx = Math.Clamp(msg.RootElement.GetProperty("nx").GetSingle(), 0f, 1f);
@@ -667,6 +681,12 @@ public sealed class StreamSession : IAsyncDisposable
                     string txt = msg.RootElement.GetProperty("txt").GetString() ?? "";
                     string safe = txt.Length > 500 ? txt.Substring(0, 500) : txt;
                     await _inputInjector.SendTextAsync(safe);
+                }
+                else if (type == "tc" && _inputInjector is not null)
+                {
+                    string txt = msg.RootElement.GetProperty("txt").GetString() ?? "";
+                    string safe = txt.Length > 500 ? txt.Substring(0, 500) : txt;
+                    await _inputInjector.SendCharByCharAsync(safe);
                 }
                 else if (type == "pong")
                 {
@@ -1011,8 +1031,8 @@ public sealed class StreamSession : IAsyncDisposable
             {
                 try
                 {
-                    // As on the offer path, a malformed message throws and is dropped silently by
-                    // the empty catch below.
+                    // As on the offer path, a malformed message throws, and the catch below logs
+                    // and drops it.
                     var msg = JsonDocument.Parse(System.Text.Encoding.UTF8.GetString(data));
                     var type = msg.RootElement.GetProperty("t").GetString();
 
@@ -1138,7 +1158,10 @@ public sealed class StreamSession : IAsyncDisposable
                         _logger.LogInformation("App foregrounded — video resumed");
                     }
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    _logger.LogWarning(ex, "DataChannel message error");
+                }
             };
         };
 
@@ -1405,11 +1428,16 @@ public sealed class StreamSession : IAsyncDisposable
             return;
         }
         _logger.LogInformation("Step: setRemoteDescription (answer from client)");
-        _pc.setRemoteDescription(new RTCSessionDescriptionInit
+        var result = _pc.setRemoteDescription(new RTCSessionDescriptionInit
         {
             type = RTCSdpType.answer,
             sdp  = answerSdp
         });
+        if (result != SetDescriptionResultEnum.OK)
+        {
+            _logger.LogError("Client answer rejected: {Result}", result);
+            return;
+        }
         _logger.LogInformation("Step: answer set, handshake complete");
     }
 
@@ -1762,12 +1790,13 @@ public sealed class StreamSession : IAsyncDisposable
     {
         videoSource.OnVideoSourceEncodedSample += (uint durationRtpUnits, byte[] sample) =>
         {
-            // Frames are dropped before the timestamp and counter are updated. Discarded frames
-            // therefore do not count as delivered for QualityAdaptorAsync's stall checks.
-            if (!IsConnected || _videoPaused) return;
+            // Frames held back while the video is paused still update the timestamp: the encoder is
+            // alive, so QualityAdaptorAsync's stall checks must not restart it.
+            if (!IsConnected) return;
             var now = DateTime.UtcNow;
             double gapMs = (now - _lastEncodedFrameTime).TotalMilliseconds;
             _lastEncodedFrameTime = now;
+            if (_videoPaused) return;
 
             int count = Interlocked.Increment(ref _encodedFrameCount);
             // count > 5 keeps early frames quiet, because the session's very first gap is measured

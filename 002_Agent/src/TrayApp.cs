@@ -219,6 +219,7 @@ public sealed class TrayApp : ApplicationContext
         {
             // A closed panel is rebuilt. It reaches the service, config and token only through
             // these callbacks.
+            Action<AgentConnectionState, int>? panelStateHandler = null;
             _agentPanel = new AgentPanel(
                 (title, msg) => _trayIcon.ShowBalloonTip(5000, title, msg, ToolTipIcon.Info),
                 () => { },
@@ -228,6 +229,7 @@ public sealed class TrayApp : ApplicationContext
                 subscribeConnState => {
                     // The subscriber is hooked for later changes and also called once now, so the
                     // panel shows the current state without waiting for a change.
+                    panelStateHandler = subscribeConnState;
                     _agentService.ConnectionStateChanged += subscribeConnState;
                     subscribeConnState(_agentService.CurrentConnectionState, _agentService.ConnectionRetryIn);
                 },
@@ -239,6 +241,8 @@ public sealed class TrayApp : ApplicationContext
                     _config.SaveAsync(_configPath);
                     _agentService.ForceReconnect();
                 });
+            // A closed panel is not called again, so a reopened one is the only subscriber.
+            _agentPanel.FormClosed += (_, _) => _agentService.ConnectionStateChanged -= panelStateHandler;
             _agentPanel.Show();
         }
         else

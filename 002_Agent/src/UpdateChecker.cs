@@ -54,7 +54,8 @@ public sealed class UpdateChecker : IDisposable
 
     public void Stop() => _cts?.Cancel();
 
-    public void CheckNow() => _ = CheckAsync(CancellationToken.None);
+    public void CheckNow() => _ = CheckAsync(CancellationToken.None).ContinueWith(
+        t => _logger.LogWarning(t.Exception, "Update check failed"), TaskContinuationOptions.OnlyOnFaulted);
 
     /// <summary>
     /// Chequeo bajo petición del usuario (botón "Update Client"):

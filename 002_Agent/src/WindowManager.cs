@@ -35,7 +35,10 @@ public sealed class WindowManager
     {
         // When several processes share the name, this takes whichever the OS lists first. Use
         // GetAllInstances or GetWindowInfoByPid to target a specific one.
-        var proc = Process.GetProcessesByName(processName).FirstOrDefault();
+        var procs = Process.GetProcessesByName(processName);
+        foreach (var other in procs.Skip(1))
+            other.Dispose();
+        using var proc = procs.FirstOrDefault();
         if (proc is null)
         {
             _logger.LogTrace("Process '{Name}' not found", processName);
@@ -56,6 +59,10 @@ public sealed class WindowManager
             return null;
         }
 
+        // Restored first: a minimized window has no client area to measure.
+        if (NativeInterop.IsIconic(hwnd))
+            NativeInterop.ShowWindow(hwnd, NativeInterop.SW_RESTORE);
+
         if (!NativeInterop.GetClientRect(hwnd, out var clientRect))
             return null;
 
@@ -65,9 +72,6 @@ public sealed class WindowManager
         // and height. Mapping client (0,0) to the screen gives the origin. For a 1280x720 client
         // at screen (320,180), this builds Rectangle(320,180,1280,720).
         var bounds = new Rectangle(clientOrigin.X, clientOrigin.Y, clientRect.Right, clientRect.Bottom);
-
-        if (NativeInterop.IsIconic(hwnd))
-            NativeInterop.ShowWindow(hwnd, NativeInterop.SW_RESTORE);
 
         return new GameWindowInfo(hwnd, bounds);
     }
@@ -137,7 +141,7 @@ public sealed class WindowManager
         // the process has exited. Every failure returns null.
         try
         {
-            var proc = Process.GetProcessById(pid);
+            using var proc = Process.GetProcessById(pid);
             var hwnd = proc.MainWindowHandle;
             if (hwnd == IntPtr.Zero)
                 hwnd = FindVisibleWindowForProcess(proc);
@@ -200,10 +204,12 @@ public sealed class WindowManager
 
         // Position so the client area is centered on the screen
         int x = screenBounds.X + (screenBounds.Width - clientW) / 2 - (borderW / 2);
-        // Example: on a 1920x1080 screen, a window of 1296x759 with a 1280x720 client gives
-        // borders of 16 and 39. That yields x = 320 - 8 = 312 and y = 180 - 19 = 161. Integer
-        // division rounds down.
-        int y = screenBounds.Y + (screenBounds.Height - clientH) / 2 - (borderH / 2);
+        // The sides and the bottom share the side border's thickness; the title bar adds the rest
+        // of borderH at the top. Example: on a 1920x1080 screen, a window of 1296x759 with a
+        // 1280x720 client gives borders of 16 and 39, so 8 at each side and the bottom and 31 at
+        // the top. That yields x = 320 - 8 = 312 and y = 180 - 31 = 149. Integer division rounds
+        // down.
+        int y = screenBounds.Y + (screenBounds.Height - clientH) / 2 - (borderH - borderW / 2);
 
         // Set always-on-top and move to center
         NativeInterop.SetWindowPos(

@@ -36,6 +36,16 @@ HANDLE CreateRoundRectRgn(int left, int top, int right, int bottom, int w, int h
     return (HANDLE)region;
 }
 
+BOOL DeleteObject(HANDLE region)   /* the regions made above, once Region.FromHrgn has cloned them */
+{
+    static int (*delete)(void *);
+    if (!delete) {
+        void *lib = dlopen("libgdiplus.so.0", RTLD_NOW);
+        if (lib) delete = (int (*)(void *))dlsym(lib, "GdipDeleteRegion");
+    }
+    return delete && delete((void *)region) == 0;
+}
+
 /* ---- user32: windows. None exist, so lookups find nothing and window calls fail. ---- */
 typedef struct { int left, top, right, bottom; } RECT;
 typedef struct { int x, y; } POINT;

@@ -44,6 +44,37 @@ public class InputInjectorTests
     }
 
     [Fact]
+    public async Task A7_HoldClickAndTypedCharacters_OnTheChannelOfTheAgentsOffer_ReachTheScreen()
+    {
+        var toApp = new BlockingCollection<JsonElement>();
+        await using var session = new StreamSession(new AgentConfiguration { LocalIpAddress = "127.0.0.3" },
+            NullLoggerFactory.Instance, json => { toApp.Add(JsonDocument.Parse(json).RootElement); return Task.CompletedTask; });
+        using var app = new RTCPeerConnection(new RTCConfiguration());
+        var agentsChannel = new BlockingCollection<RTCDataChannel>();
+        app.ondatachannel += agentsChannel.Add;
+        var offering = session.CreateAndSendOfferAsync(lanMode: true);
+        JsonElement offer;
+        do Assert.True(toApp.TryTake(out offer, 30000), "the agent sent no offer");
+        while (!offer.TryGetProperty("type", out var type) || type.GetString() != "offer");
+        app.setRemoteDescription(new RTCSessionDescriptionInit { type = RTCSdpType.offer, sdp = offer.GetProperty("sdp").GetProperty("sdp").GetString() });
+        var answer = app.createAnswer(null);
+        await app.setLocalDescription(answer);
+        await session.HandleAnswerAsync(answer.sdp);
+        await offering;
+        Assert.True(agentsChannel.TryTake(out var channel, 10000), "the agent's channel did not open");
+
+        var held = await StderrOf(async () => channel.send("{\"t\":\"mch\",\"nx\":0.5,\"ny\":0.5,\"b\":2}"), 4);
+        var typed = await StderrOf(async () => channel.send("{\"t\":\"tc\",\"txt\":\"ok\"}"), 4);
+
+        var screen = Screen.PrimaryScreen.Bounds;
+        Assert.Equal($"win32: SetCursorPos ({screen.Width / 2},{screen.Height / 2})", held[0]);
+        Assert.EndsWith("right down", held[1]);
+        Assert.EndsWith("right up", held[3]);
+        Assert.Equal(new[] { "win32: SendInput unicode U+006F 'o' down", "win32: SendInput unicode U+006F 'o' up",
+            "win32: SendInput unicode U+006B 'k' down", "win32: SendInput unicode U+006B 'k' up" }, typed);
+    }
+
+    [Fact]
     public async Task Click_MapsIntoTheClientArea_KeepsToItsLastPixel_AndPressesEachButtonOfTheMask()
     {
         var injector = new InputInjector(NullLogger<InputInjector>.Instance, new AgentConfiguration(), Window);

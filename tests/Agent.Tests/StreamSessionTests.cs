@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using SIPSorcery.Net;
 using SIPSorceryMedia.Abstractions;
@@ -17,6 +18,7 @@ public class StreamSessionTests : IDisposable
     private readonly AgentConfiguration _config = new() { LocalIpAddress = "127.0.0.3", PreferredEncoder = "cpu" };
     private readonly string? _savedToken = SecureStorage.LoadToken();
     private readonly Broker _broker = new();
+    private readonly LogLines _log = new();
     private readonly AgentService _agent;
     private readonly RTCPeerConnection _app = new(new RTCConfiguration());
     private readonly BlockingCollection<byte[]> _video = new();
@@ -27,7 +29,7 @@ public class StreamSessionTests : IDisposable
         SecureStorage.SaveToken("tok-stream");
         Directory.CreateDirectory(Path.GetDirectoryName(_config.GameExecutable)!);
         File.Copy(Path.Combine(AppContext.BaseDirectory, "main.exe"), _config.GameExecutable, true);
-        _agent = new AgentService(_config, NullLoggerFactory.Instance);
+        _agent = new AgentService(_config, LoggerFactory.Create(b => b.AddProvider(_log)));
         Task.Run(() => _agent.StartAsync());
         _app.OnVideoFrameReceived += (_, _, sample) => _video.Add(sample);
     }
@@ -66,6 +68,9 @@ public class StreamSessionTests : IDisposable
         await Task.Delay(1000);  // samples already on their way
         while (_video.TryTake(out _)) { }
         Assert.False(_video.TryTake(out _, 2000), "video kept coming in the background");
+        // The encoder keeps running in the background, so it is not taken for stalled.
+        await Task.Delay(5000);
+        Assert.DoesNotContain(_log.Lines, line => line.Contains("restarting capture"));
 
         channel.send("{\"t\":\"app_foreground\"}");
         Assert.True(_video.TryTake(out _, 15000), "video did not resume");
