@@ -8,7 +8,7 @@ namespace System.Windows.Forms
     static class ApplicationCompat
     {
         // .NET Framework takes the DPI mode from the DpiAwareness key of the program's config file
-        // (the agent's is in 002_Agent/App.config); the call only reports it as taken.
+        // (the agent's is in Agent/App.config); the call only reports it as taken.
         extension(Application)
         {
             public static bool SetHighDpiMode(HighDpiMode highDpiMode) => true;
