@@ -362,8 +362,8 @@ public sealed class AgentService : IDisposable
             // Uses the first field of the candidate line with the "candidate:" prefix removed.
             // Example: "candidate:842163049 1 udp ..." gives "connection request (842163049)". A
             // non-numeric field gives no number.
-            if (parts.Length > 0 && int.TryParse(parts[0].Replace("candidate:", ""), out var priority))
-                return $"connection request ({priority})";
+            if (parts.Length > 0 && int.TryParse(parts[0].Replace("candidate:", ""), out var foundation))
+                return $"connection request ({foundation})";
         }
         return "connection request";
     }
@@ -401,7 +401,7 @@ public sealed class AgentService : IDisposable
             var type       = root.GetProperty("type").GetString();
 
             // Log all message types received
-            var msgType = type switch
+            var processingMsg = type switch
             {
                 "answer" => "Processing WebRTC answer...",
                 "kicked" => "Processing kick notification...",
@@ -419,7 +419,7 @@ public sealed class AgentService : IDisposable
             };
             // The pid and bitrate lookups in the switch above also throw on non-numeric values,
             // dropping the whole message before it is handled.
-            _logger.LogDebug("{ProcessingMsg}", msgType);
+            _logger.LogDebug("{ProcessingMsg}", processingMsg);
 
             switch (type)
             {
@@ -599,15 +599,15 @@ public sealed class AgentService : IDisposable
 
                                         if (!string.IsNullOrWhiteSpace(_config.GameExecutable))
                                         {
-                                            var exeN = Path.GetFileNameWithoutExtension(_config.GameExecutable);
-                                            var wm2  = new WindowManager(_loggerFactory.CreateLogger<WindowManager>());
-                                            var updated = wm2.GetAllInstances(exeN, _config.GameExecutable);
-                                            var list2   = updated.Select(i => new { pid = i.Pid, title = i.Title }).ToList();
+                                            var exeName = Path.GetFileNameWithoutExtension(_config.GameExecutable);
+                                            var wm = new WindowManager(_loggerFactory.CreateLogger<WindowManager>());
+                                            var updated = wm.GetAllInstances(exeName, _config.GameExecutable);
+                                            var instanceList = updated.Select(i => new { pid = i.Pid, title = i.Title }).ToList();
                                             _logger.LogInformation(
-                                                "Updated instance list after auto-start: {Count} instance(s)", list2.Count);
+                                                "Updated instance list after auto-start: {Count} instance(s)", instanceList.Count);
                                             if (_signalingClient?.IsConnected == true)
                                                 await _signalingClient.SendRawAsync(
-                                                    JsonSerializer.Serialize(new { type = "instance_list", instances = list2 }));
+                                                    JsonSerializer.Serialize(new { type = "instance_list", instances = instanceList }));
                                         }
                                     }
                                     else
@@ -718,8 +718,8 @@ public sealed class AgentService : IDisposable
                     var exeName   = Path.GetFileNameWithoutExtension(_config.GameExecutable);
                     var wmList    = new WindowManager(_loggerFactory.CreateLogger<WindowManager>());
                     var instances = wmList.GetAllInstances(exeName, _config.GameExecutable);
-                    var list2     = instances.Select(i => new { pid = i.Pid, title = i.Title }).ToList();
-                    var listMsg   = JsonSerializer.Serialize(new { type = "instance_list", instances = list2 });
+                    var instanceList = instances.Select(i => new { pid = i.Pid, title = i.Title }).ToList();
+                    var listMsg   = JsonSerializer.Serialize(new { type = "instance_list", instances = instanceList });
                     if (_signalingClient is not null)
                         await _signalingClient.SendRawAsync(listMsg);
                     break;
@@ -766,8 +766,8 @@ public sealed class AgentService : IDisposable
                         var exeName   = Path.GetFileNameWithoutExtension(_config.GameExecutable);
                         var wmClose   = new WindowManager(_loggerFactory.CreateLogger<WindowManager>());
                         var instances = wmClose.GetAllInstances(exeName, _config.GameExecutable);
-                        var list2     = instances.Select(i => new { pid = i.Pid, title = i.Title }).ToList();
-                        var listMsg   = JsonSerializer.Serialize(new { type = "instance_list", instances = list2 });
+                        var instanceList = instances.Select(i => new { pid = i.Pid, title = i.Title }).ToList();
+                        var listMsg   = JsonSerializer.Serialize(new { type = "instance_list", instances = instanceList });
                         if (_signalingClient is not null)
                             await _signalingClient.SendRawAsync(listMsg);
                     }

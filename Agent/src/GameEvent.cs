@@ -31,10 +31,10 @@ namespace Agent
             }
 
             var now = DateTime.Now.TimeOfDay;
-            var remaining2 = NextTime - now;
-            if (remaining2 < TimeSpan.Zero)
-                remaining2 += TimeSpan.FromHours(24);
-            return remaining2;
+            var untilNextTime = NextTime - now;
+            if (untilNextTime < TimeSpan.Zero)
+                untilNextTime += TimeSpan.FromHours(24);
+            return untilNextTime;
         }
 
         public string GetCountdownString()

@@ -93,13 +93,13 @@ _emailBox.GotFocus += OnEmailGotFocus;
 _emailBox.LostFocus += OnEmailLostFocus;
 
 
-int top2 = top + 76;
-var pLbl = new Label { Text = "Contraseña", Font = new Font("Segoe UI", 8.5f, FontStyle.Bold), ForeColor = CSub, AutoSize = true, Location = new Point(m, top2) };
+int passwordTop = top + 76;
+var pLbl = new Label { Text = "Contraseña", Font = new Font("Segoe UI", 8.5f, FontStyle.Bold), ForeColor = CSub, AutoSize = true, Location = new Point(m, passwordTop) };
 
 // Width w − 38 leaves room for the 34 px eye button plus a 4 px gap.
 _passwordBox = new TextBox
 {
-    Size = new Size(w - 38, 32), Location = new Point(m, top2 + 20),
+    Size = new Size(w - 38, 32), Location = new Point(m, passwordTop + 20),
     BackColor = CPanel, ForeColor = CPlaceholder, BorderStyle = BorderStyle.FixedSingle,
     Font = new Font("Segoe UI", 11f), Text = "Password"
 };
@@ -110,7 +110,7 @@ _passwordBox.LostFocus += OnPasswordLostFocus;
 var eyeBtn = new Button
 {
     Text = "👁", Size = new Size(34, 32),
-    Location = new Point(m + w - 34, top2 + 20),
+    Location = new Point(m + w - 34, passwordTop + 20),
     BackColor = CPanel, ForeColor = CSub,
     FlatStyle = FlatStyle.Flat, Cursor = Cursors.Hand,
     TabStop = false
@@ -124,9 +124,9 @@ eyeBtn.Click += (_, _) =>
     _passwordBox.Focus();
 };
 
-_errorLabel = new Label { Text = "", Font = new Font("Segoe UI", 8.5f), ForeColor = CError, AutoSize = true, Location = new Point(m, top2 + 60), Visible = false };
+_errorLabel = new Label { Text = "", Font = new Font("Segoe UI", 8.5f), ForeColor = CError, AutoSize = true, Location = new Point(m, passwordTop + 60), Visible = false };
 
-        int btnTop = top2 + 80;
+        int btnTop = passwordTop + 80;
         _loginBtn = new Button
         {
             Text = "Iniciar Sesión", Size = new Size(w, 38), Location = new Point(m, btnTop),

@@ -173,9 +173,9 @@ public sealed class LoginWindow : Form
         _loginBtn.Click += OnLoginClick;
         Load += (s, e) =>
         {
-            var pathLogin = CreateRoundRectRgn(0, 0, _loginBtn.Width, _loginBtn.Height, 12, 12);
-            _loginBtn.Region = Region.FromHrgn(pathLogin);
-            DeleteObject(pathLogin);  // FromHrgn took a copy
+            var loginRgn = CreateRoundRectRgn(0, 0, _loginBtn.Width, _loginBtn.Height, 12, 12);
+            _loginBtn.Region = Region.FromHrgn(loginRgn);
+            DeleteObject(loginRgn);  // FromHrgn took a copy
 
             _emailBox.BringToFront();
             _passwordBox.BringToFront();
@@ -211,9 +211,9 @@ public sealed class LoginWindow : Form
         };
         Load += (s, e) =>
         {
-            var pathRegister = CreateRoundRectRgn(0, 0, registerBtn.Width, registerBtn.Height, 8, 8);
-            registerBtn.Region = Region.FromHrgn(pathRegister);
-            DeleteObject(pathRegister);  // FromHrgn took a copy
+            var registerRgn = CreateRoundRectRgn(0, 0, registerBtn.Width, registerBtn.Height, 8, 8);
+            registerBtn.Region = Region.FromHrgn(registerRgn);
+            DeleteObject(registerRgn);  // FromHrgn took a copy
         };
         Controls.Add(registerBtn);
 

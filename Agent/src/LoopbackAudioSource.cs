@@ -81,9 +81,9 @@ public sealed class LoopbackAudioSource : IAudioSource
                 _pending.Add(sum / channels);
             }
 
-        int frame = _sampleRate * FrameMs / 1000;
-        for (; _pending.Count >= frame; _pending.RemoveRange(0, frame))
-            if (!_paused) OnAudioSourceEncodedSample?.Invoke((uint)frame, Encode(_pending.GetRange(0, frame).ToArray()));
+        int frameSamples = _sampleRate * FrameMs / 1000;
+        for (; _pending.Count >= frameSamples; _pending.RemoveRange(0, frameSamples))
+            if (!_paused) OnAudioSourceEncodedSample?.Invoke((uint)frameSamples, Encode(_pending.GetRange(0, frameSamples).ToArray()));
     }
 
     private byte[] Encode(float[] pcm)

@@ -163,13 +163,13 @@ public sealed class StreamSession : IAsyncDisposable
         _selectedPid = selectedPid;
         // A PID from the client takes priority over the process-name lookup, both here and in the
         // wait loop below.
-        var wm0 = new WindowManager(_loggerFactory.CreateLogger<WindowManager>());
+        var wm = new WindowManager(_loggerFactory.CreateLogger<WindowManager>());
         if (!string.IsNullOrWhiteSpace(_config.GameExecutable))
         {
             _gameProcessName = Path.GetFileNameWithoutExtension(_config.GameExecutable);
             _gameWindowInfo = selectedPid > 0
-                ? wm0.GetWindowInfoByPid(selectedPid)
-                : wm0.GetWindowInfo(_gameProcessName);
+                ? wm.GetWindowInfoByPid(selectedPid)
+                : wm.GetWindowInfo(_gameProcessName);
 
             // Wait up to 15 s for the game window to appear — it may still be initializing.
             if (_gameWindowInfo == null && _gameProcessName != null)
@@ -183,8 +183,8 @@ public sealed class StreamSession : IAsyncDisposable
                 {
                     await Task.Delay(500);
                     _gameWindowInfo = selectedPid > 0
-                        ? wm0.GetWindowInfoByPid(selectedPid)
-                        : wm0.GetWindowInfo(_gameProcessName);
+                        ? wm.GetWindowInfoByPid(selectedPid)
+                        : wm.GetWindowInfo(_gameProcessName);
                 }
                 if (_gameWindowInfo == null)
                 {
@@ -194,7 +194,7 @@ public sealed class StreamSession : IAsyncDisposable
 
             if (_gameWindowInfo != null)
             {
-                wm0.BringToForeground(_gameWindowInfo.Hwnd);
+                wm.BringToForeground(_gameWindowInfo.Hwnd);
             }
         }
 
@@ -228,10 +228,10 @@ public sealed class StreamSession : IAsyncDisposable
             // TURN entry is ever added. An empty username sends the entry without username or
             // credential.
             var (url, user, pass) = _turnCredentials.Value;
-            var s = new RTCIceServer { urls = url };
-            if (!string.IsNullOrEmpty(user)) { s.username = user; s.credential = pass; _logger.LogInformation("Using TURN server from backend (user={User})", user); }
+            var turn = new RTCIceServer { urls = url };
+            if (!string.IsNullOrEmpty(user)) { turn.username = user; turn.credential = pass; _logger.LogInformation("Using TURN server from backend (user={User})", user); }
             else _logger.LogInformation("Using TURN server from backend (no-auth)");
-            iceServers.Add(s);
+            iceServers.Add(turn);
         }
         else if (!string.IsNullOrWhiteSpace(PrivateConfig.TurnUrl))
         {
@@ -446,7 +446,7 @@ public sealed class StreamSession : IAsyncDisposable
                         // holdMs defaults to 500 when absent and is clamped to 50..5000 ms. For
                         // example, 20 becomes 50 and 9000 becomes 5000.
                         int holdMs = Math.Clamp(
-                            msg.RootElement.TryGetProperty("holdMs", out var hpHold) ? hpHold.GetInt32() : 500,
+                            msg.RootElement.TryGetProperty("holdMs", out var holdProp) ? holdProp.GetInt32() : 500,
                             50, 5000);
                         // Copied to a local, so the offloaded task uses the injector that was
                         // current when the message arrived.
@@ -659,7 +659,7 @@ public sealed class StreamSession : IAsyncDisposable
                     float ny = Math.Clamp(msg.RootElement.GetProperty("ny").GetSingle(), 0f, 1f);
                     int btn = msg.RootElement.GetProperty("b").GetInt32();
                     int holdMs = Math.Clamp(
-                        msg.RootElement.TryGetProperty("holdMs", out var hpHold) ? hpHold.GetInt32() : 500,
+                        msg.RootElement.TryGetProperty("holdMs", out var holdProp) ? holdProp.GetInt32() : 500,
                         50, 5000);
                     var inj = _inputInjector;
                     _ = Task.Run(() => inj.SendPhysicalMouseHoldClickAsync(nx, ny, btn, holdMs));
@@ -809,13 +809,13 @@ public sealed class StreamSession : IAsyncDisposable
         _lanMode = lanMode;
 
         _selectedPid = selectedPid;
-        var wm0 = new WindowManager(_loggerFactory.CreateLogger<WindowManager>());
+        var wm = new WindowManager(_loggerFactory.CreateLogger<WindowManager>());
         if (!string.IsNullOrWhiteSpace(_config.GameExecutable))
         {
             _gameProcessName = Path.GetFileNameWithoutExtension(_config.GameExecutable);
             _gameWindowInfo = selectedPid > 0
-                ? wm0.GetWindowInfoByPid(selectedPid)
-                : wm0.GetWindowInfo(_gameProcessName);
+                ? wm.GetWindowInfoByPid(selectedPid)
+                : wm.GetWindowInfo(_gameProcessName);
 
             // No window visible yet — wait up to 15 s for it to appear before giving up.
             // Important when the client connects immediately after launch (game still loading).
@@ -828,8 +828,8 @@ public sealed class StreamSession : IAsyncDisposable
                 {
                     await Task.Delay(500);
                     _gameWindowInfo = selectedPid > 0
-                        ? wm0.GetWindowInfoByPid(selectedPid)
-                        : wm0.GetWindowInfo(_gameProcessName);
+                        ? wm.GetWindowInfoByPid(selectedPid)
+                        : wm.GetWindowInfo(_gameProcessName);
                 }
                 if (_gameWindowInfo == null)
                 {
@@ -840,7 +840,7 @@ public sealed class StreamSession : IAsyncDisposable
             if (_gameWindowInfo != null)
             {
                 // Bring window to foreground before capture starts
-                wm0.BringToForeground(_gameWindowInfo.Hwnd);
+                wm.BringToForeground(_gameWindowInfo.Hwnd);
             }
         }
 
@@ -871,10 +871,10 @@ public sealed class StreamSession : IAsyncDisposable
         if (_turnCredentials.HasValue)
         {
             var (url, user, pass) = _turnCredentials.Value;
-            var s = new RTCIceServer { urls = url };
-            if (!string.IsNullOrEmpty(user)) { s.username = user; s.credential = pass; _logger.LogInformation("Using TURN server from backend (user={User})", user); }
+            var turn = new RTCIceServer { urls = url };
+            if (!string.IsNullOrEmpty(user)) { turn.username = user; turn.credential = pass; _logger.LogInformation("Using TURN server from backend (user={User})", user); }
             else _logger.LogInformation("Using TURN server from backend (no-auth)");
-            iceServers.Add(s);
+            iceServers.Add(turn);
         }
         else if (!string.IsNullOrWhiteSpace(PrivateConfig.TurnUrl))
         {
@@ -1061,7 +1061,7 @@ public sealed class StreamSession : IAsyncDisposable
                         float ny = Math.Clamp(msg.RootElement.GetProperty("ny").GetSingle(), 0f, 1f);
                         int btn = msg.RootElement.GetProperty("b").GetInt32();
                         int holdMs = Math.Clamp(
-                            msg.RootElement.TryGetProperty("holdMs", out var hpHold) ? hpHold.GetInt32() : 500,
+                            msg.RootElement.TryGetProperty("holdMs", out var holdProp) ? holdProp.GetInt32() : 500,
                             50, 5000);
                         var inj = _inputInjector;
                         _ = Task.Run(() => inj.SendPhysicalMouseHoldClickAsync(nx, ny, btn, holdMs));

@@ -226,12 +226,12 @@ public sealed class TrayApp : ApplicationContext
                 () => ShowLogin(),
                 () => OnLogout(null, EventArgs.Empty),
                 () => SecureStorage.LoadToken() ?? "",
-                subscribeConnState => {
+                stateHandler => {
                     // The subscriber is hooked for later changes and also called once now, so the
                     // panel shows the current state without waiting for a change.
-                    panelStateHandler = subscribeConnState;
-                    _agentService.ConnectionStateChanged += subscribeConnState;
-                    subscribeConnState(_agentService.CurrentConnectionState, _agentService.ConnectionRetryIn);
+                    panelStateHandler = stateHandler;
+                    _agentService.ConnectionStateChanged += stateHandler;
+                    stateHandler(_agentService.CurrentConnectionState, _agentService.ConnectionRetryIn);
                 },
                 () => _config.AgentName,
                 name => {

@@ -281,7 +281,7 @@ public sealed class UpdaterForm : Form
     void ExtractZip(string zipPath)
     {
         SetStatus("Extracting files...");
-        string exe = AppContext.BaseDirectory;
+        string exeDir = AppContext.BaseDirectory;
         try
         {
             using var archive = System.IO.Compression.ZipFile.OpenRead(zipPath);
@@ -304,8 +304,8 @@ public sealed class UpdaterForm : Form
                 if (string.IsNullOrEmpty(fileName))   continue;
                 if (SkipFiles.Any(s => string.Equals(s, fileName, StringComparison.OrdinalIgnoreCase))) continue;
 
-                var destPath = Path.GetFullPath(Path.Combine(exe, entryName));
-                if (!destPath.StartsWith(exe, StringComparison.OrdinalIgnoreCase)) continue;
+                var destPath = Path.GetFullPath(Path.Combine(exeDir, entryName));
+                if (!destPath.StartsWith(exeDir, StringComparison.OrdinalIgnoreCase)) continue;
 
                 var destDir = Path.GetDirectoryName(destPath)!;
                 if (!Directory.Exists(destDir)) Directory.CreateDirectory(destDir);
