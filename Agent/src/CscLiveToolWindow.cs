@@ -227,14 +227,14 @@ public sealed class LiveToolWindow : Form
     {
         // WebView2 keeps cookies and site data in this folder under the roaming AppData, so a
         // signed-in session can outlast a restart.
-        var env = Path.Combine(
+        var userDataFolder = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "TALLARELAgent", "WebView2");
 
         _webView = new WebView2
         {
             Dock              = DockStyle.Fill,
-            CreationProperties = new CoreWebView2CreationProperties { UserDataFolder = env },
+            CreationProperties = new CoreWebView2CreationProperties { UserDataFolder = userDataFolder },
         };
 
         // Settings can only be applied once the core exists. If initialization fails, CoreWebView2
@@ -289,7 +289,7 @@ public sealed class LiveToolWindow : Form
 
                 // Headers are passed as raw "Name: value" text.
                 var req = _webView.CoreWebView2.Environment.CreateWebResourceRequest(
-                    "https://activity.belvirel.com/auth/agent",
+                    BaseUrl + AuthPath,
                     "POST",
                     new MemoryStream(postBody),
                     "Content-Type: application/x-www-form-urlencoded"

@@ -242,8 +242,7 @@ namespace Agent
                             // Mapear 0-100% de la extracción al rango de 0-60% total
                             int mappedGlobal = (int)((double)current / total * 60);
                             
-                            string msg = $"[EXTRACT] {current}/{total}";
-                            progress?.Invoke(msg, mappedGlobal);
+                            progress?.Invoke($"[EXTRACT] {current}/{total}", mappedGlobal);
                         }
                     }
                 }

@@ -112,9 +112,9 @@ public sealed class WindowManager
             }
 
             // Use the actual window title, stripping the common title prefix.
-            var title = rawTitle.StartsWith("TALLAREL - Powered by IGCN",
+            var title = rawTitle.StartsWith(GameValidator.TallarelTitlePrefix,
                 StringComparison.OrdinalIgnoreCase)
-                ? rawTitle[("TALLAREL - Powered by IGCN".Length)..].TrimStart(" -".ToCharArray())
+                ? rawTitle[GameValidator.TallarelTitlePrefix.Length..].TrimStart(" -".ToCharArray())
                 : rawTitle;
 
             // A window whose client rect cannot be read is left out of the list rather than
@@ -251,7 +251,7 @@ public sealed class WindowManager
             hwnd,
             NativeInterop.HWND_TOPMOST,
             0, 0, 0, 0,
-            NativeInterop.SWP_NOSIZE | NativeInterop.SWP_NOMOVE | 0x0010); // 0x0010 = SWP_NOACTIVATE
+            NativeInterop.SWP_NOSIZE | NativeInterop.SWP_NOMOVE | NativeInterop.SWP_NOACTIVATE);
     }
 
     /// <summary>
@@ -260,8 +260,8 @@ public sealed class WindowManager
     public bool IsTopmost(nint hwnd)
     {
         if (hwnd == IntPtr.Zero) return false;
-        int ex = NativeInterop.GetWindowLong(hwnd, NativeInterop.GWL_EXSTYLE);
-        return (ex & NativeInterop.WS_EX_TOPMOST) != 0;
+        int exStyle = NativeInterop.GetWindowLong(hwnd, NativeInterop.GWL_EXSTYLE);
+        return (exStyle & NativeInterop.WS_EX_TOPMOST) != 0;
     }
 
     /// <summary>
