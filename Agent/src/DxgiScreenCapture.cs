@@ -37,12 +37,12 @@ namespace Agent
             }
             catch (Exception ex)
             {
-                _logger.LogWarning(ex, "DXGI initialization (Phase 1 stub)");
+                _logger.LogWarning(ex, "DXGI initialization (stub)");
                 return false;
             }
         }
 
-        public RawFrame? CaptureFrameAsync()
+        public RawFrame? CaptureFrame()
         {
             if (!_initialized)
                 return null;

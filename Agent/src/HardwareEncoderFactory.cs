@@ -138,7 +138,7 @@ namespace Agent
         {
             try
             {
-                _logger.LogDebug("Creating NVENC encoder (stub for Phase 2)");
+                _logger.LogDebug("Creating NVENC encoder (stub)");
                 return new NvencEncoderStub(_logger.CreateLoggerForType<NvencEncoderStub>());
             }
             catch (Exception ex)
@@ -152,7 +152,7 @@ namespace Agent
         {
             try
             {
-                _logger.LogDebug("Creating AMF encoder (stub for Phase 2)");
+                _logger.LogDebug("Creating AMF encoder (stub)");
                 return new AmfEncoderStub(_logger.CreateLoggerForType<AmfEncoderStub>());
             }
             catch (Exception ex)
@@ -166,7 +166,7 @@ namespace Agent
         {
             try
             {
-                _logger.LogDebug("Creating QuickSync encoder (stub for Phase 2)");
+                _logger.LogDebug("Creating QuickSync encoder (stub)");
                 return new QsvEncoderStub(_logger.CreateLoggerForType<QsvEncoderStub>());
             }
             catch (Exception ex)
